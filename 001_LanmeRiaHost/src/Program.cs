@@ -1,0 +1,48 @@
+using System.Runtime.InteropServices;
+
+namespace LanmeRia.Host;
+
+internal static class Program
+{
+    [DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        var options = HostOptions.Parse(args, out var error);
+        if (options is null)
+        {
+            // Parent-process id -1 attaches to the console that launched the program, so the error
+            // can be seen from a GUI-subsystem build.
+            AttachConsole(-1);
+            Console.Error.WriteLine("LanmeRia: " + error + "\nusage: LanmeRia [--tray] [--headless [--seconds N]] [--state <dir>] [--name <PC name>] [--command-port 8793] [--frame-port 8794] [--audio-port 8796] [--mux 127.0.0.1:27015] [--snapshots <dir>] [--no-camera]\n       LanmeRia --install-camera | --remove-camera | --quit | --install-vbcable | --start-for-user\n       | --finish-camera | --undo-install-camera   (the installer's steps)");
+            return 2;
+        }
+
+        // Installer steps, snapshots and headless runs all return before the desktop-session
+        // check, so they are not bound by it.
+        if (options.Installer is { } step)
+            return InstallerSteps.Run(step);
+
+        if (options.Snapshots is { } snapshots)
+            return Snapshots.Render(snapshots);
+
+        if (options.Headless)
+            return Headless.RunAsync(options).GetAwaiter().GetResult();
+
+        // Exit code 3 means the app refused to start under SYSTEM, or when elevated outside an
+        // interactive desktop.
+        if (RunningAs.System || RunningAs.Elevated && !RunningAs.InteractiveDesktop)
+            return 3;
+
+        using var instance = SingleInstance.TryTake();
+        // Another instance already holds the lock, so this one exits with success.
+        if (instance is null)
+            return 0;
+
+        var app = new App(options, instance);
+        app.InitializeComponent();
+        return app.Run();
+    }
+}
