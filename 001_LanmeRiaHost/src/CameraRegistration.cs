@@ -19,6 +19,7 @@ public static class CameraRegistration
     /// <summary>True when the registration names a COM object that is really there.</summary>
     public static bool IsInstalled()
     {
+        if (!OperatingSystem.IsWindows()) return false;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(Key);

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using LanmeRia.Core;
+using PixelRect = LanmeRia.Core.StudioRect;
 
 namespace LanmeRia.Host;
 

@@ -289,3 +289,23 @@ public sealed class FrameShareWriter : IDisposable
         }
     }
 }
+
+/// <summary>
+/// The section's 64-byte header, which the camera object reads in the same layout:
+/// offset 0 Magic, 4 Version, 8 Width, 12 Height, 16 Format, 20 Readers (u32 each);
+/// 24 Seq (u64, odd while a write is in progress); 32 QpcTime, 40 LastDeliveredQpc (i64);
+/// 48 to 63 unused. The frame follows at <see cref="FrameShareLayout.FrameOffset"/>.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 64)]
+internal struct FrameShareHeader
+{
+    public uint Magic;
+    public uint Version;
+    public uint Width;
+    public uint Height;
+    public uint Format;
+    public uint Readers;
+    public ulong Seq;
+    public long QpcTime;
+    public long LastDeliveredQpc;
+}

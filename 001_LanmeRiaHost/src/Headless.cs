@@ -33,7 +33,7 @@ internal static class Headless
         // -1 asks for the parent process's console, so output lands in the console that launched
         // the host; when there is none the call fails and the run carries on without a visible
         // console.
-        AttachConsole(-1);
+        if (OperatingSystem.IsWindows()) AttachConsole(-1);
         var paths = HostPaths.For(options.State);
         Directory.CreateDirectory(paths.Root);
         var log = new HostLog(paths.Log, echo: true);

@@ -91,7 +91,7 @@ public sealed class MicDevice : IDeviceUse, IDisposable
             }
 
             bool busy = installed && endpoints.Captured();
-            DeviceState next = installed ? busy ? DeviceState.InUse : DeviceState.Ready : DeviceState.Missing;
+            DeviceState next = installed ? busy ? DeviceState.InUse : DeviceState.Idle : DeviceState.NotInstalled;
 
             // Names are looked up again only when the holders change.
             uint[] fresh = busy ? [.. endpoints.Capturers] : [];
@@ -99,7 +99,7 @@ public sealed class MicDevice : IDeviceUse, IDisposable
                 ? fresh.SequenceEqual(namedPids) ? capturerNames : Others(fresh)
                 : [];
 
-            // Only entering or leaving InUse is logged; Ready to Missing and back are reported by
+            // Only entering or leaving InUse is logged; Idle to NotInstalled and back are reported by
             // the find above.
             if (next != state && installed && (next == DeviceState.InUse || state == DeviceState.InUse))
                 Log?.Invoke(next == DeviceState.InUse ? "mic: CABLE Output in use" : "mic: CABLE Output no longer in use");

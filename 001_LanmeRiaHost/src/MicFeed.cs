@@ -116,6 +116,9 @@ public sealed partial class MicFeed : IDisposable
     internal Func<long> Clock { get; init; } = () => Environment.TickCount64;
     internal JitterBuffer Buffer => buffer;
     internal MicLineup Lineup => lineup;
+
+    /// <summary>Whether the device is among the lineup's live microphones.</summary>
+    bool IsLive(string device) => lineup.Live.Contains(device);
     internal MicChains Chains { get; }
 
     public MicFeed(AudioReceiver audio, MicDevice device)

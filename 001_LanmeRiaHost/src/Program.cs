@@ -15,21 +15,22 @@ internal static class Program
         {
             // Parent-process id -1 attaches to the console that launched the program, so the error
             // can be seen from a GUI-subsystem build.
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             Console.Error.WriteLine("LanmeRia: " + error + "\nusage: LanmeRia [--tray] [--headless [--seconds N]] [--state <dir>] [--name <PC name>] [--command-port 8793] [--frame-port 8794] [--audio-port 8796] [--mux 127.0.0.1:27015] [--snapshots <dir>] [--no-camera]\n       LanmeRia --install-camera | --remove-camera | --quit | --install-vbcable | --start-for-user\n       | --finish-camera | --undo-install-camera   (the installer's steps)");
             return 2;
         }
 
         // Installer steps, snapshots and headless runs all return before the desktop-session
         // check, so they are not bound by it.
+        if (options.Headless && options.Snapshots is null)
+            return Headless.RunAsync(options).GetAwaiter().GetResult();
+
+#if WINDOWS
         if (options.Installer is { } step)
             return InstallerSteps.Run(step);
 
         if (options.Snapshots is { } snapshots)
             return Snapshots.Render(snapshots);
-
-        if (options.Headless)
-            return Headless.RunAsync(options).GetAwaiter().GetResult();
 
         // Exit code 3 means the app refused to start under SYSTEM, or when elevated outside an
         // interactive desktop.
@@ -44,5 +45,10 @@ internal static class Program
         var app = new App(options, instance);
         app.InitializeComponent();
         return app.Run();
+#else
+        // The window, the snapshots and the installer's steps are the WPF program's.
+        Console.Error.WriteLine("LanmeRia: this start needs Windows; on this machine only --headless runs");
+        return 2;
+#endif
     }
 }

@@ -83,7 +83,7 @@ public sealed record Screen
         HostLink link = LinkPolicy.Decide(cable, desk.TalkingPhone());
         // The code is only asked for while this window would show it, so a hidden window or an
         // open settings panel never brings a code out.
-        string? code = codes.Ask(CodeAsker.Waiting, ShowsCode(link, view));
+        string? code = codes.Ask(CodeAsker.MainWindow, ShowsCode(link, view));
         Screen screen = Decide(link, code, advice, cameraAllowed, pictureLive, camera, mic, update, studio, links, inviteLink);
         // The preview flag comes from the page actually decided, so the Advice or Pairing page
         // never pulls frames.
@@ -112,7 +112,7 @@ public sealed record Screen
         if (screen.CodeText is null)
             screen = screen with
             {
-                Studio = studio.Seats > 1 ? StudioRow.Picture : StudioRow.Camera,
+                Studio = studio.Seats > 1 ? StudioRow.OpenStudio : StudioRow.NeedsPlan,
                 StudioSubtitle = Words.DevicesSending(studio.DevicesSending),
             };
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using LanmeRia.Core;
 using LanmeRia.Host;
-using System.Windows.Forms;
 
 namespace LanmeRia.Host;
 

@@ -43,7 +43,7 @@ public static class VbCable
 
     /// <summary>An endpoint whose adapter Windows lists as the cable's.</summary>
     private static bool IsCable(Endpoint endpoint) =>
-        endpoint.Adapter.Equals(Adapter, StringComparison.OrdinalIgnoreCase);
+        string.Equals(endpoint.Adapter, Adapter, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>One active audio endpoint: its device id, its Windows name, and the adapter Windows lists for it.</summary>
     public sealed record Endpoint(string Id, string Name, string? Adapter, uint? FormFactor);

@@ -91,7 +91,7 @@ public sealed class CommandServer : IAsyncDisposable
                 }
                 filled += n;
                 var verdict = HttpHead.TryParse(buffer.AsSpan(0, filled), out head, out headLength, MaxHeadBytes);
-                if (verdict == HttpHeadResult.Incomplete)
+                if (verdict == HttpHeadResult.NeedMore)
                 {
                     continue;
                 }

@@ -43,4 +43,7 @@ public sealed record StudioScene
     }
 }
 
-public readonly record struct StudioRect(int X, int Y, int W, int H);
+public readonly record struct StudioRect(int X, int Y, int W, int H)
+{
+    public static StudioRect Zero => default;
+}

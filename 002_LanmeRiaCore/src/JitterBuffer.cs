@@ -129,7 +129,7 @@ namespace LanmeRia.Core
         public double TrimPpm { get { lock (gate) return trimPpm; } }
 
         /// <summary>What the trim is made of: the learned rate, and the last window's floor in milliseconds.</summary>
-        public (double RatePpm, double LevelPpm) Trim { get { lock (gate) return (learnedPpm, (lastFloor ?? 0) * 1000.0 / SampleRate); } }
+        public (double RatePpm, double DelayMs) Trim { get { lock (gate) return (learnedPpm, (lastFloor ?? 0) * 1000.0 / SampleRate); } }
         internal int Restarts { get { lock (gate) return restarts; } }
         internal long Filled { get { lock (gate) return filled; } }
         public long Skipped { get { lock (gate) return skipped; } }

@@ -1,6 +1,6 @@
 namespace LanmeRia.Core;
 
-using Net.Codecrete.QrCodeGenerator;
+using global::Net.Codecrete.QrCodeGenerator;
 
 /// <summary>
 /// A QR code as the host draws it: the matrix, its error correction level,
@@ -64,7 +64,7 @@ public sealed class QrMatrix
 	/// <summary>
 	/// The error correction level the encoder settled on.
 	/// </summary>
-	public QrErrorCorrection ErrorCorrection => code.ErrorCorrectionLevel;
+	public QrErrorCorrection ErrorCorrection => (QrErrorCorrection)code.ErrorCorrectionLevel;
 
 	public int Size => code.Size;
 

@@ -144,20 +144,20 @@ public sealed class StudioControl
     }
 
     /// <summary>
-    /// A tap on a device's well: the take that usually follows — CUT, in the picture-in-picture and
-    /// strip layouts, where both things are on screen at once — or, with nothing to be beside,
-    /// the device that gets the whole screen.
+    /// A tap on a device's well: in the picture-in-picture and strip layouts, where one picture is
+    /// the big one, it makes the device Main; in the others, with nothing to be beside, CUT shows
+    /// the device alone on the whole screen.
     /// </summary>
     public void Tap(string device) {
         if (!Contains(Scene.Cameras, device)) return;
         // While a cut is up, a tap moves the cut in any layout instead of changing Main.
-        var tileLayout = Scene.Cut is not null || Scene.Layout is LayoutKind.PictureInPicture or LayoutKind.MainStrip;
-        if (tileLayout)
+        var bigOneLayout = Scene.Cut is null && Scene.Layout is LayoutKind.PictureInPicture or LayoutKind.MainStrip;
+        if (bigOneLayout)
         {
-            Scene = Scene with { Cut = device };
+            Scene = Scene with { Main = device };
             return;
         }
-        Scene = Scene with { Main = device };
+        Scene = Scene with { Cut = device };
     }
 
     /// <summary>
@@ -283,6 +283,8 @@ public sealed class StudioGate {
         else
             micHoldSince = null;
         var expired = micHoldSince is { } since && now - since >= MicOnlyHoldCap;
+        // A hold that runs and has not expired keeps the desk at its last count, above the plans.
+        HoldRestsOnMic = micHoldSince is not null && !expired;
         var watched = cameraWatched || (micInUse && !expired);
         // With a plan, a watched desk never drops below its last count. Without one, it keeps the
         // last count only while watched. For example, last 4, plans gone, mic only: 4 until three
@@ -305,6 +307,10 @@ public sealed class StudioGate {
         DateTimeOffset now) =>
         plans.Where(entry => connected.Contains(entry.Key) && entry.Value.Expires > now)
             .ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal);
+    /// <summary>
+    /// Whether the mic-only hold is what keeps the seats above what the plans give.
+    /// </summary>
+    public bool HoldRestsOnMic { get; private set; }
     /// <summary>
     /// When the mic-only hold began; null while no hold runs.
     /// </summary>

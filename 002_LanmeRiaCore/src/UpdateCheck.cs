@@ -45,7 +45,7 @@ public sealed class UpdateCheck
     public async Task<UpdateOffer?> CheckIfDueAsync(bool phoneConnected)
     {
         if (!phoneConnected) return null;
-        var last = settings.LastUpdateCheckTime;
+        var last = settings.LastUpdateCheck;
         if (last is not null && clock() - last.Value < Every) return null;
         // Only one check runs at a time; a second caller while one is in flight gets null instead
         // of waiting.
@@ -55,7 +55,7 @@ public sealed class UpdateCheck
         {
             // The time is stored before the request, so a failed or timed-out attempt still waits
             // a full day before the next try.
-            settings.LastUpdateCheckTime = clock();
+            settings.LastUpdateCheck = clock();
 
             // One 15-second token covers both the request and the body read.
             using var cts = new CancellationTokenSource(Timeout);

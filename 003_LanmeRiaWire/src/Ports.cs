@@ -56,6 +56,8 @@ public enum InviteReason
     Update,
     ScanAgain,
     NotAnInvite,
+    UnsupportedVersion,
+    MalformedInvite,
 }
 
 /// Where a scanned phone QR invite is merged.

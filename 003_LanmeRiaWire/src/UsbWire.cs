@@ -4,17 +4,18 @@ namespace LanmeRia.Wire;
 
 /// The one framing both ends of the cable use:
 ///
-///   [u32 LE length][json body]
+///   [u32 BE length][kind byte][body]
 ///
-/// json rather than a native struct, deliberately: the phone is Kotlin, the computer
-/// is .NET, and a struct would make them share a memory layout.
+/// the length counting the kind byte and the body; a HELLO's body is json rather than a
+/// native struct, deliberately: the phone is Kotlin, the computer is .NET, and a struct
+/// would make them share a memory layout.
 public static class UsbWire
 {
     public const string Magic = "lanmeria-usb";
     public const int Version = 1;
 
     /// <summary>
-    /// The u32 prefix, written little-endian on both ends.
+    /// The u32 prefix, written big-endian on both ends.
     /// </summary>
     internal const int LengthBytes = 4;
     /// <summary>
