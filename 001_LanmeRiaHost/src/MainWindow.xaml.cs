@@ -153,7 +153,7 @@ public partial class MainWindow
 
         // Hidden, nothing is asked and no picture is wanted.
         timer.Stop();
-        runtime.Codes.Ask(CodeAsker.None, false);
+        runtime.Codes.Ask(CodeAsker.MainWindow, false);
         runtime.Preview.Wanted = false;
         View.ShowPicture(null);
     }

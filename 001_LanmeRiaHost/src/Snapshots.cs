@@ -45,7 +45,7 @@ internal static class Snapshots
             Snapshots.Invite(code, ["192.168.18.42", "fe80::1c2b:3a4d:5e6f:7081%12"]);
 
         Save(folder, "1-waiting",
-            Screen.Decide(asking, "482915", Advice.None, verified: true, videoRunning: false, notInstalled, notInstalled, null, null, null, invite));
+            Screen.Decide(asking, "482915", Advice.None, cameraAllowed: true, pictureLive: false, notInstalled, notInstalled, null, null, null, invite));
         Save(folder, "2-fix-public",
             Screen.Decide(asking, "482915", Advice.PublicNetwork, true, false, notInstalled, notInstalled, null, null, null, invite));
         // The invite function returns null here, so the no-network screen is drawn with no link at
@@ -78,12 +78,12 @@ internal static class Snapshots
                 "fd12:3456:789a:bcde:9c3e:aa01:22b4:7f10", "fd12:3456:789a:bcde:f012:3456:789a:bcde",
                 "fe80::1c2b:3a4d:5e6f:7081%12"]);
         IReadOnlyList<DeviceLink> links = [
-            new("phone-1", LinkRoute.Usb, "Calletro’s iPhone"),
-            new("ipad", LinkRoute.Wifi, "iPad"),
+            new("phone-1", LinkRoute.Cable, "Calletro’s iPhone"),
+            new("ipad", LinkRoute.WiFi, "iPad"),
         ];
         Save(folder, "20-studio-row-open",
             Screen.Decide(cableAway, null, Advice.None, true, true, DeviceState.InUse, DeviceState.Idle, null,
-                View(2, ["phone-1", "ipad"], LayoutKind.Pane), links, null), picture: TestPicture());
+                View(2, ["phone-1", "ipad"], LayoutKind.SideBySide), links, null), picture: TestPicture());
         Save(folder, "21-studio-row-needs-plan",
             Screen.Decide(cableAway, null, Advice.None, true, true, DeviceState.InUse, DeviceState.Idle, null,
                 OneSeat(2), links, null), picture: TestPicture());
@@ -100,10 +100,10 @@ internal static class Snapshots
             Screen.Decide(asking, "482915", Advice.NoAppleDevices, true, false, notInstalled, notInstalled, null, null, null, manyAddresses));
 
         IReadOnlyList<DeviceLink> devices = [
-            new("face", LinkRoute.Usb, "iPhone 12 Pro"),
-            new("board", LinkRoute.Wifi, "iPad"),
-            new("desk", LinkRoute.Usb, "The old iPhone with a long name"),
-            new("kitchen", LinkRoute.Usb, "iPad mini"),
+            new("face", LinkRoute.Cable, "iPhone 12 Pro"),
+            new("board", LinkRoute.WiFi, "iPad"),
+            new("desk", LinkRoute.Cable, "The old iPhone with a long name"),
+            new("kitchen", LinkRoute.Cable, "iPad mini"),
         ];
         // Ordinal keys, the same as SaveStudio's lookup set. "kitchen" has no entry on purpose, so
         // that tile is drawn without a picture.
@@ -118,28 +118,28 @@ internal static class Snapshots
             Snapshots.SaveStudio(folder, name, view, devices, sending, mics, pictures, shownCode, invite);
 
         SaveStudio("studio-1-no-plan", OneSeat(1), ["face"], noMics, null);
-        SaveStudio("studio-2-side-by-side", View(4, ["face", "board"], LayoutKind.Pane), ["face", "board"],
+        SaveStudio("studio-2-side-by-side", View(4, ["face", "board"], LayoutKind.SideBySide), ["face", "board"],
             new LanmeRia.Core.MicView(true, [
                 new LanmeRia.Core.MicDeviceView("face", -18, true, 40, true),
                 new LanmeRia.Core.MicDeviceView("board", -30, true, 120, false),
             ]), shownCode: "482915");
-        SaveStudio("studio-3-pip-3", View(4, ["face", "board", "desk"], LayoutKind.Pip, main: "board", corner: Corner.TopRight),
+        SaveStudio("studio-3-pip-3", View(4, ["face", "board", "desk"], LayoutKind.PictureInPicture, main: "board", corner: Corner.TopRight),
             ["face", "board", "desk"], noMics, "482915");
         SaveStudio("studio-4-grid-3", View(4, ["face", "board", "desk"], LayoutKind.Grid),
             ["face", "board", "desk"], noMics, "482915");
-        SaveStudio("studio-5-cut", View(2, ["face", "board"], LayoutKind.Pane, cut: "board"),
+        SaveStudio("studio-5-cut", View(2, ["face", "board"], LayoutKind.SideBySide, cut: "board"),
             ["face", "board"], noMics, null);
         // "desk" is switched off as a camera and "kitchen" as a microphone. Only face and board
         // are sending.
-        SaveStudio("studio-6-camera-off", View(4, ["face", "board", "desk", "kitchen"], LayoutKind.Pane, off: ["desk"]),
+        SaveStudio("studio-6-camera-off", View(4, ["face", "board", "desk", "kitchen"], LayoutKind.SideBySide, off: ["desk"]),
             ["face", "board"], noMics with { SwitchedOff = new HashSet<string>(["kitchen"], StringComparer.Ordinal) }, null);
-        SaveStudio("studio-7-add-tile", View(2, ["face"], LayoutKind.Pane),
+        SaveStudio("studio-7-add-tile", View(2, ["face"], LayoutKind.SideBySide),
             ["face"], noMics, "482915");
-        SaveStudio("studio-8-full-duo", View(2, ["face", "board"], LayoutKind.Duo),
+        SaveStudio("studio-8-full-duo", View(2, ["face", "board"], LayoutKind.Full),
             ["face", "board"], noMics, "482915");
         SaveStudio("studio-9-plus-one-seat", OneSeat(1),
             ["face"], noMics, "482915");
-        SaveStudio("studio-10-plus-two-seats", View(2, ["face", "board"], LayoutKind.Pane),
+        SaveStudio("studio-10-plus-two-seats", View(2, ["face", "board"], LayoutKind.SideBySide),
             ["face", "board"], noMics, "482915");
         System.Console.WriteLine($"wrote {Directory.GetFiles(folder, "*.png").Length} snapshots to {Path.GetFullPath(folder)}");
         return 0;
@@ -198,18 +198,18 @@ internal static class Snapshots
     }
 
     /// <summary>
-    /// A one-seat view with an empty scene. sending becomes DesiredTotal, which is the number of
-    /// cameras wanting a seat.
+    /// A one-seat view with an empty scene. sending becomes DevicesSending, the number of
+    /// devices sending.
     /// </summary>
     private static StudioView OneSeat(int sending) => new(
-        new StudioScene { Layout = LayoutKind.Pane },
+        new StudioScene { Layout = LayoutKind.SideBySide },
         [],
         new HashSet<string>(StringComparer.Ordinal),
         1,
         [],
-        StudioGeometry.Tiles(new StudioScene { Layout = LayoutKind.Pane },
+        StudioGeometry.Tiles(new StudioScene { Layout = LayoutKind.SideBySide },
             1920, 1080),
-        false, null, null, DesiredTotal: sending);
+        false, null, null, DevicesSending: sending);
 
     // The composed program as one picture: the canvas at 960x540, each picture scaled into
     // the rectangle of its tile.

@@ -267,7 +267,7 @@ public sealed partial class StudioWindow : Window
         DrawNow();
         // This tells the code source the panel no longer wants a code, after the local copy is
         // already gone.
-        runtime.Codes.Ask(CodeAsker.Add, false);
+        runtime.Codes.Ask(CodeAsker.StudioWindow, false);
     }
 
     // ------- redraws driven by the studio's changes
@@ -320,7 +320,7 @@ public sealed partial class StudioWindow : Window
     /// <summary>Ask for the add code while the panel is shown, and redraw when the code or its invite link changed.</summary>
     void AskCode()
     {
-        var answer = runtime.Codes.Ask(CodeAsker.Add, shown);
+        var answer = runtime.Codes.Ask(CodeAsker.StudioWindow, shown);
         // Nothing is redrawn only when the code is the same and, for a code that exists, its
         // invite link still matches the one last drawn. A new link for the same code still
         // triggers a redraw.
@@ -406,7 +406,7 @@ public sealed partial class StudioWindow : Window
             // it gets a tile, and a way to be renamed, before it has any link.
             if (!devices.Exists(link => string.Equals(link.Device, phone.PhoneId, StringComparison.Ordinal)))
             {
-                devices.Add(new DeviceLink(phone.PhoneId, LinkRoute.Wifi, phone.PhoneName));
+                devices.Add(new DeviceLink(phone.PhoneId, LinkRoute.WiFi, phone.PhoneName));
             }
         }
         return devices;
@@ -679,14 +679,17 @@ public sealed partial class StudioWindow : Window
 
         var tiles = kind switch
         {
-            LayoutKind.Single => 1,
-            LayoutKind.Big2 or LayoutKind.Side2 => 2,
-            LayoutKind.TwoByTwo or LayoutKind.East => 4,
+            LayoutKind.Full => 1,
+            LayoutKind.SideBySide or LayoutKind.PictureInPicture => 2,
+            LayoutKind.Grid or LayoutKind.MainStrip => 4,
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "not a layout"),
         };
-        var scene = new StudioScene { Layout = kind };
-        scene.Cameras = [.. Enumerable.Range(1, tiles).Select(i => i.ToString(CultureInfo.InvariantCulture))];
-        scene.Corner = corner;
+        var scene = new StudioScene
+        {
+            Layout = kind,
+            Cameras = [.. Enumerable.Range(1, tiles).Select(i => i.ToString(CultureInfo.InvariantCulture))],
+            Corner = corner,
+        };
 
         // Mapping the 1920x1080 output onto the area inside a 3-DIP inset gives a 50x26 box. For
         // example, x = 960 maps to 3 + 960 * 50 / 1920 = 28.
@@ -703,7 +706,7 @@ public sealed partial class StudioWindow : Window
             var cell = new Rect(3 + r.X * dipPerX, 3 + r.Y * dipPerY, r.W * dipPerX, r.H * dipPerY);
             cell.Inflate(-0.5, -0.5); // a gap between neighbouring tiles
             // Past its first tile, this style's tiles are drawn in the paper colour.
-            var paper = kind == LayoutKind.Side2 && i > 0;
+            var paper = kind == LayoutKind.PictureInPicture && i > 0;
             drawing.Children.Add(new GeometryDrawing(paper ? label : camera, null, new RectangleGeometry(cell, 2, 2)));
         }
         var picture = new DrawingImage(drawing);
@@ -924,7 +927,7 @@ public sealed partial class StudioWindow : Window
             AutomationProperties.SetName(pictureButton, $"{state.Name}, camera {state.Key}");
 
             name.Text = state.Name;
-            route.Text = state.Route switch { LinkRoute.Wifi => "· Wi-Fi", LinkRoute.Cable => "· Cable", _ => "" };
+            route.Text = state.Route switch { LinkRoute.WiFi => "· Wi-Fi", LinkRoute.Cable => "· Cable", _ => "" };
             route.Visibility = state.Route is null ? Visibility.Collapsed : Visibility.Visible;
             key.Text = state.Key.ToString(CultureInfo.InvariantCulture);
             AutomationProperties.SetName(keyBadge, $"Key {state.Key}");
