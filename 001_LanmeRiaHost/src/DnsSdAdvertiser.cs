@@ -14,7 +14,9 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
     private const uint RequestVersion1 = 1, RequestPending = 9506;
 
     private readonly Lock gate = new();
-    private readonly RegisterComplete done = (status, _, instance) => { };
+    /// <summary>Set when dnsapi finishes a request; the memory it reads is freed only after.</summary>
+    private readonly ManualResetEventSlim finished = new();
+    private RegisterComplete? done;
     private nint instance;
     /// <summary>Kept in native memory until deregistered: dnsapi finishes the request later.</summary>
     private Request* request;
@@ -42,6 +44,7 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
             {
                 foreach (var text in keys.Concat(values)) Marshal.FreeHGlobal(text);
             }
+            done ??= (_, _, _) => finished.Set();
             request = (Request*)NativeMemory.AllocZeroed((nuint)sizeof(Request));
             *request = new Request
             {
@@ -62,7 +65,8 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
         lock (gate)
         {
             if (instance == 0) return;
-            DnsServiceDeRegister(request, 0);
+            finished.Reset();
+            if (DnsServiceDeRegister(request, 0) == RequestPending) finished.Wait(TimeSpan.FromSeconds(2));
             DnsServiceFreeInstance(instance);
             NativeMemory.Free(request);
             instance = 0;
