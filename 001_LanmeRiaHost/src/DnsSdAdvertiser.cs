@@ -14,9 +14,12 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
     private const uint RequestVersion1 = 1, RequestPending = 9506;
 
     private readonly Lock gate = new();
-    /// <summary>Set when dnsapi finishes a request; the memory it reads is freed only after.</summary>
-    private readonly ManualResetEventSlim finished = new();
+    /// <summary>Set when dnsapi finishes the registration; its next completion is the deregistration's.</summary>
+    private readonly ManualResetEventSlim registered = new();
+    /// <summary>Set when dnsapi finishes the deregistration; the memory it reads is freed only after.</summary>
+    private readonly ManualResetEventSlim deregistered = new();
     private RegisterComplete? done;
+    private string service = "";
     private nint instance;
     /// <summary>Kept in native memory until deregistered: dnsapi finishes the request later.</summary>
     private Request* request;
@@ -44,7 +47,8 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
             {
                 foreach (var text in keys.Concat(values)) Marshal.FreeHGlobal(text);
             }
-            done ??= (_, _, _) => finished.Set();
+            done ??= Completed;
+            service = $"{name}.{ServiceType} on port {port}";
             request = (Request*)NativeMemory.AllocZeroed((nuint)sizeof(Request));
             *request = new Request
             {
@@ -54,10 +58,23 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
             };
             var status = DnsServiceRegister(request, 0);
             LastStatus = status == RequestPending
-                ? $"{name}.{ServiceType} on port {port}"
+                ? $"registering {service}"
                 : $"registering {name}.{ServiceType} failed: error {status}";
             log?.Invoke("dns-sd: " + LastStatus);
         }
+    }
+
+    /// <summary>dnsapi's completion: the first is the registration's, with its status; the next the deregistration's.</summary>
+    private void Completed(uint status, nint context, nint completed)
+    {
+        if (registered.IsSet)
+        {
+            deregistered.Set();
+            return;
+        }
+        LastStatus = status == 0 ? service : $"registering {service} failed: error {status}";
+        log?.Invoke("dns-sd: " + LastStatus);
+        registered.Set();
     }
 
     public void Dispose()
@@ -65,8 +82,7 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
         lock (gate)
         {
             if (instance == 0) return;
-            finished.Reset();
-            if (DnsServiceDeRegister(request, 0) == RequestPending) finished.Wait(TimeSpan.FromSeconds(2));
+            if (DnsServiceDeRegister(request, 0) == RequestPending) deregistered.Wait(TimeSpan.FromSeconds(2));
             DnsServiceFreeInstance(instance);
             NativeMemory.Free(request);
             instance = 0;

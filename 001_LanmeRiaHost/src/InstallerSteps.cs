@@ -114,9 +114,11 @@ internal static unsafe class InstallerSteps
     private static void StartForUser()
     {
         var token = RunningAs.System ? SessionUserToken() : ShellToken();
+        // The user's interactive desktop: without it, a start from SYSTEM would sit on the installer's session-0 station.
+        var desktop = Marshal.StringToHGlobalUni(@"winsta0\default");
         try
         {
-            var startup = new StartupInfo { Size = sizeof(StartupInfo) };
+            var startup = new StartupInfo { Size = sizeof(StartupInfo), Desktop = desktop };
             var exe = Environment.ProcessPath ?? throw new InvalidOperationException("no path to LanmeRia.exe");
             if (!CreateProcessWithTokenW(token, 0, exe, $"\"{exe}\" --tray", 0, 0, Path.GetDirectoryName(exe), ref startup, out var started))
                 throw new Win32Exception();
@@ -125,6 +127,7 @@ internal static unsafe class InstallerSteps
         }
         finally
         {
+            Marshal.FreeHGlobal(desktop);
             CloseHandle(token);
         }
     }

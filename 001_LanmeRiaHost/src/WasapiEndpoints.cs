@@ -12,15 +12,22 @@ namespace LanmeRia.Host;
 /// </summary>
 internal sealed class WasapiEndpoints : IMicEndpoints, IMMNotificationClient
 {
-    private readonly MMDeviceEnumerator enumerator = new();
+    /// <summary>
+    /// Made, and the notifications registered, on the first Find: on the mic feed's thread, the apartment every later
+    /// call comes from.
+    /// </summary>
+    private MMDeviceEnumerator? enumerator;
     private VbCable.Endpoint? input;
-
-    public WasapiEndpoints() => enumerator.RegisterEndpointNotificationCallback(this);
 
     public event Action? Changed;
 
     public bool Find()
     {
+        if (enumerator is null)
+        {
+            enumerator = new MMDeviceEnumerator();
+            enumerator.RegisterEndpointNotificationCallback(this);
+        }
         input = VbCable.PickInput(Endpoints(DataFlow.Render));
         return input is not null;
     }
@@ -35,7 +42,7 @@ internal sealed class WasapiEndpoints : IMicEndpoints, IMMNotificationClient
         get
         {
             if (VbCable.PickOutput(Endpoints(DataFlow.Capture)) is not { } output) return [];
-            using var device = enumerator.GetDevice(output.Id);
+            using var device = enumerator!.GetDevice(output.Id);
             var sessions = device.AudioSessionManager.Sessions;
             List<uint> holders = [];
             for (var i = 0; i < sessions.Count; i++)
@@ -48,12 +55,12 @@ internal sealed class WasapiEndpoints : IMicEndpoints, IMMNotificationClient
     }
 
     public IMicStream Open() =>
-        new Stream(enumerator.GetDevice((input ?? throw new InvalidOperationException($"{VbCable.Input} is not there")).Id));
+        new Stream(enumerator!.GetDevice((input ?? throw new InvalidOperationException($"{VbCable.Input} is not there")).Id));
 
     private List<VbCable.Endpoint> Endpoints(DataFlow flow)
     {
         List<VbCable.Endpoint> endpoints = [];
-        foreach (var device in enumerator.EnumerateAudioEndPoints(flow, EndpointState.Active))
+        foreach (var device in enumerator!.EnumerateAudioEndPoints(flow, EndpointState.Active))
         {
             using (device)
             {
@@ -76,6 +83,8 @@ internal sealed class WasapiEndpoints : IMicEndpoints, IMMNotificationClient
 
     public void Dispose()
     {
+        // Nothing was made when Find never ran.
+        if (enumerator is null) return;
         enumerator.UnregisterEndpointNotificationCallback(this);
         enumerator.Dispose();
     }
