@@ -15,7 +15,7 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
 
     private readonly Lock gate = new();
     /// <summary>Set when dnsapi finishes the registration; its next completion is the deregistration's.</summary>
-    private readonly ManualResetEventSlim registered = new();
+    private volatile bool registered;
     /// <summary>Set when dnsapi finishes the deregistration; the memory it reads is freed only after.</summary>
     private readonly ManualResetEventSlim deregistered = new();
     private RegisterComplete? done;
@@ -67,14 +67,14 @@ public sealed unsafe class DnsSdAdvertiser(Action<string>? log) : IDisposable
     /// <summary>dnsapi's completion: the first is the registration's, with its status; the next the deregistration's.</summary>
     private void Completed(uint status, nint context, nint completed)
     {
-        if (registered.IsSet)
+        if (registered)
         {
             deregistered.Set();
             return;
         }
         LastStatus = status == 0 ? service : $"registering {service} failed: error {status}";
         log?.Invoke("dns-sd: " + LastStatus);
-        registered.Set();
+        registered = true;
     }
 
     public void Dispose()
