@@ -22,10 +22,9 @@ public static class IpCanon
         // become "fe80::1".
         var percent = host.IndexOf('%', StringComparison.Ordinal);
         var address = percent < 0 ? host : host[..percent];
-        // Text that already parses as dotted IPv4 is returned as given, since ParseV4 accepts only
-        // four groups of digits.
+        // Dotted IPv4 is written again from its four bytes, so "010.0.0.1" becomes "10.0.0.1".
         return ParseV4(address, out var v4)
-            ? address
+            ? FormatV4(v4)
             : !ParseV6(address, out var bytes)
                 ? null
                 : bytes.AsSpan(0, 10).IndexOfAnyExcept((byte)0) < 0 && bytes[10] == 0xff && bytes[11] == 0xff

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using LanmeRia.Host;
+using LanmeRia.Wire;
 
 namespace LanmeRia.Tests;
 
@@ -33,6 +34,14 @@ public class HeadlessHostTests
 
         await host.SendAsync(HttpMethod.Post, host.Commands("/unpair"), token);
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.SendAsync(HttpMethod.Get, host.Commands("/ping"), token)).Status);
+    }
+
+    [Fact]
+    public void An_address_proof_is_the_same_however_the_address_is_spelled()
+    {
+        var nonce = new string('a', 64);
+        Assert.Equal(AddressProof.Reply("fp", nonce, "192.168.1.10", "pc"), AddressProof.Reply("fp", nonce, "192.168.001.010", "pc"));
+        Assert.Equal("10.0.0.1", IpCanon.Canonical("010.000.000.001"));
     }
 
     [Fact]
