@@ -128,7 +128,9 @@ internal sealed class ListenerLoop : IAsyncDisposable {
             // while this runs.
             pending = connections.ToArray();
         }
-        await Task.WhenAll(pending).ConfigureAwait(false);
+        // A connection that ended cancelled or faulted is waited for, not rethrown, so the token
+        // sources below are always disposed.
+        await Task.WhenAll(pending).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         linked?.Dispose();
         stopping.Dispose();
     }

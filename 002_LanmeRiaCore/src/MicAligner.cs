@@ -108,7 +108,7 @@ public sealed partial class MicAligner {
     }
 
     /// <summary>
-    /// How much <paramref name="other"/> rings ahead of <paramref name="reference"/> (negative: behind),
+    /// How much <paramref name="other"/> rings behind <paramref name="reference"/> (negative: ahead),
     /// in samples, from their two most recent windows.
     /// </summary>
     public int? Lag(string other, string reference) {

@@ -71,11 +71,11 @@ public sealed class StudioControl
         // (guests may be present at any time), never from one that is seated.
         foreach (var device in seated) {
             if (next.Contains(device)) continue;
-            if (next.Count >= cap) {
-                // Only a device that is not seated can give up its seat. When every seat is
-                // seated, the new device is skipped.
+            while (next.Count >= cap) {
+                // Only a device that is not seated can give up its seat, as many as it takes to
+                // make room. When every seat is seated, the new device is skipped.
                 var replaceable = next.FindIndex(d => !Contains(seated, d));
-                if (replaceable < 0) continue;
+                if (replaceable < 0) break;
                 // The evicted device's off mark goes with it, so a device that returns starts with
                 // its camera on.
                 keepOff = keepOff.Remove(next[replaceable]);

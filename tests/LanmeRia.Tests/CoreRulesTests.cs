@@ -79,6 +79,34 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void A_seated_device_gets_a_well_on_a_desk_holding_more_than_its_seats()
+    {
+        var studio = new StudioControl(new StudioScene { Cameras = ["a", "b", "c", "d"] });
+        studio.Refresh(["e"], _ => true, 1);
+        Assert.Equal(["e"], studio.Devices);
+    }
+
+    [Fact]
+    public async Task A_listener_stops_while_a_connection_is_still_served()
+    {
+        var served = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var loop = ListenerLoop.Tcp("test", async (socket, stop) =>
+        {
+            using (socket)
+            {
+                served.SetResult();
+                await Task.Delay(Timeout.Infinite, stop);
+            }
+        });
+        await loop.StartAsync(IPAddress.Loopback, 0, CancellationToken.None);
+        using var phone = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        await phone.ConnectAsync(IPAddress.Loopback, loop.Port);
+        await served.Task;
+        await Task.Delay(100);
+        await loop.DisposeAsync();
+    }
+
+    [Fact]
     public void The_mic_alone_holds_the_seats_a_plan_raised_until_its_cap()
     {
         var seats = new StudioSeats();
