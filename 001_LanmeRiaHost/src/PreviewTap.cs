@@ -88,8 +88,8 @@ public sealed class PreviewTap
         // Copied outside the lock so the lock is not held while the JPEG is duplicated; frame.Jpeg
         // may no longer be valid once Offer returns.
         var copy = frame.Jpeg.ToArray();
-        // If Wanted was turned off during the copy, this still stores a frame.
-        lock (gate) latest = new PreviewFrame(copy, frame.Mount, ++copied);
+        // If Wanted was turned off during the copy, the cleared frame stays cleared.
+        lock (gate) if (wanted) latest = new PreviewFrame(copy, frame.Mount, ++copied);
     }
 
     /// <summary>Whatever is held, whoever gave it; null if nothing new

@@ -79,9 +79,10 @@ public sealed class WindowsAdviceProbe : IAdviceProbe
         // missing class throw instead of returning null.
         var manager = (INetworkListManager)Activator.CreateInstance(
             Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"), true)!)!;
+        IEnumNetworkConnections? connections = null;
         try
         {
-            var connections = manager.GetNetworkConnections();
+            connections = manager.GetNetworkConnections();
             while (true)
             {
                 // Only one connection is fetched per call, and the enumeration ends when nothing
@@ -106,11 +107,14 @@ public sealed class WindowsAdviceProbe : IAdviceProbe
                 }
                 finally { Marshal.ReleaseComObject(connection); }
             }
-            // This release is skipped if the enumeration throws; the manager is released either
-            // way.
-            Marshal.ReleaseComObject(connections);
         }
-        finally { Marshal.ReleaseComObject(manager); }
+        finally
+        {
+            // The enumeration is released even when a call in it throws, and the manager either
+            // way.
+            if (connections is not null) Marshal.ReleaseComObject(connections);
+            Marshal.ReleaseComObject(manager);
+        }
         return result;
     }
 

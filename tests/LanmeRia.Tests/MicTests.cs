@@ -80,6 +80,13 @@ public class MicTests
         Assert.All(played[(2 * 960)..], sample => Assert.Equal(3000, sample));
     }
 
+    [Fact]
+    public void The_cable_is_picked_among_endpoints_that_list_no_adapter()
+    {
+        VbCable.Endpoint[] render = [new("speakers", "Speakers", null, VbCable.Speakers), new("cable", VbCable.Input, VbCable.Adapter, VbCable.Speakers)];
+        Assert.Equal("cable", VbCable.PickInput(render)?.Id);
+    }
+
     [Theory]
     [InlineData(SampleType.Float, 32, new byte[] { 0, 0, 0, 0x3F, 0, 0, 0, 0x3F })]
     [InlineData(SampleType.Int, 16, new byte[] { 0, 0x40, 0, 0x40 })]
