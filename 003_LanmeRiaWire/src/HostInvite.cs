@@ -34,11 +34,10 @@ public sealed record HostInvite(
   public string ToUrl()
   {
     // Base64url without padding keeps the link free of characters that need escaping.
-    var url = Prefix + Convert.ToBase64String(Json())
+    return Prefix + Convert.ToBase64String(Json())
       .TrimEnd('=')
       .Replace('+', '-')
       .Replace('/', '_');
-    return url;
   }
 
   /// <summary>JSON with its keys in sorted order, so equal invites give equal bytes.</summary>
@@ -64,8 +63,7 @@ public sealed record HostInvite(
     json.Append(",\"name\":");
     AppendString(json, Name);
     json.Append(CultureInfo.InvariantCulture, $",\"port\":{Port},\"v\":{V}}}");
-    var utf8 = Encoding.UTF8.GetBytes(json.ToString());
-    return utf8;
+    return Encoding.UTF8.GetBytes(json.ToString());
   }
 
   /// <summary>RFC 8259 string body, escaping quotes, backslashes and control characters.</summary>
@@ -88,7 +86,7 @@ public sealed record HostInvite(
   }
 
   /// <summary>Reads a link the way the join flow needs: usable or a reason, never a silent something else.</summary>
-  public static InviteReading Read(string link, ushort commandPort = 8793)
+  public static InviteReading Read(string link, ushort commandPort = Ports.Command)
   {
     var uri = JoinLink(link);
     if (uri is null) return InviteReading.Refused(InviteReason.NotAnInvite);
@@ -97,13 +95,13 @@ public sealed record HostInvite(
       case {} invite:
       {
         // Only private, zone-free, de-duplicated addresses are kept for the join flow.
-        var invite2 = invite with {Addresses = Tryable(invite.Addresses)};
+        var tryable = invite with {Addresses = Tryable(invite.Addresses)};
         // Phone hosts are kept even with no tryable address; computer hosts need the command port
         // and at least one address.
         if (invite.Route is InviteRoute.JoinPhoneHost)
-          return InviteReading.Kept(invite2, InviteRoute.JoinPhoneHost);
-        if (invite.Port == commandPort && invite2.Addresses.Count > 0)
-          return InviteReading.Kept(invite2, InviteRoute.PairComputer);
+          return InviteReading.Kept(tryable, InviteRoute.JoinPhoneHost);
+        if (invite.Port == commandPort && tryable.Addresses.Count > 0)
+          return InviteReading.Kept(tryable, InviteRoute.PairComputer);
         break;
       }
     }
@@ -187,8 +185,7 @@ public sealed record HostInvite(
   static byte[] Payload(Uri uri)
   {
     if (QueryValue(uri.Query, "d") is not {} encoded) return null;
-    var bytes = FromBase64Url(encoded);
-    return bytes;
+    return FromBase64Url(encoded);
   }
 
   /// <summary>The invite in the link's payload, or null.</summary>
@@ -307,8 +304,7 @@ public sealed record HostInvite(
     padded += new string('=', (4 - padded.Length % 4) % 4);
     var buffer = new byte[padded.Length / 4 * 3];
     if (!Convert.TryFromBase64String(padded, buffer, out var written)) return null;
-    byte[] result = buffer[..written];
-    return result;
+    return buffer[..written];
   }
 
   /// <summary>A valid IP literal that is neither loopback nor unspecified.</summary>

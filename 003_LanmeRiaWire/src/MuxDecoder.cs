@@ -1,8 +1,6 @@
 namespace LanmeRia.Wire;
 
-using System;
 using System.Buffers.Binary;
-using System.Linq;
 
 /// <summary>
 /// Reassembles usbmux messages from the boundless byte stream a socket gives.
@@ -17,31 +15,31 @@ public sealed class MuxDecoder
     private int count;
 
     /// <summary>Whatever whole messages are now available, in arrival order.</summary>
-    public System.Collections.Generic.IReadOnlyList<MuxMessage> Append(System.ReadOnlySpan<byte> data)
+    public IReadOnlyList<MuxMessage> Append(ReadOnlySpan<byte> data)
     {
         // Growth at least doubles, so feeding one byte at a time stays amortised linear rather
         // than reallocating on every read.
         if (this.count + data.Length > this.buffer.Length)
         {
-            System.Array.Resize(ref this.buffer, System.Math.Max(this.count + data.Length, this.buffer.Length * 2));
+            Array.Resize(ref this.buffer, Math.Max(this.count + data.Length, this.buffer.Length * 2));
         }
         data.CopyTo(this.buffer.AsSpan(this.count));
         this.count += data.Length;
 
-        var messages = new System.Collections.Generic.List<MuxMessage>();
+        var messages = new List<MuxMessage>();
         var consumed = 0;
         // Fewer than sixteen bytes cannot hold a header yet, so the loop waits for more rather
         // than reading past the data.
-        while (this.count - consumed >= 16)
+        while (this.count - consumed >= MuxProtocol.HeaderBytes)
         {
             // BodyLength throws on a damaged header, and the buffer is left unshifted, so the
             // decoder should not be reused after a MuxWireException.
-            var total = BodyLength(this.buffer.AsSpan(consumed, 16)) + 16;
+            var total = BodyLength(this.buffer.AsSpan(consumed, MuxProtocol.HeaderBytes)) + MuxProtocol.HeaderBytes;
             if (this.count - consumed < total)
             {
                 break; // the rest of the message is still to come.
             }
-            messages.Add(Message(this.buffer.AsSpan(consumed + 16, total - 16)));
+            messages.Add(Message(this.buffer.AsSpan(consumed + MuxProtocol.HeaderBytes, total - MuxProtocol.HeaderBytes)));
             consumed += total;
         }
         // The unfinished tail moves to the front once per call, not once per message; a partial
@@ -52,38 +50,38 @@ public sealed class MuxDecoder
     }
 
     /// <summary>The body length a 16-byte header announces, checked against the shape we know.</summary>
-    public static int BodyLength(System.ReadOnlySpan<byte> header)
+    public static int BodyLength(ReadOnlySpan<byte> header)
     {
-        if (header.Length != 16)
+        if (header.Length != MuxProtocol.HeaderBytes)
         {
-            throw new MuxWireException($"a usbmux header is 16 bytes, not {header.Length}");
+            throw new MuxWireException($"a usbmux header is {MuxProtocol.HeaderBytes} bytes, not {header.Length}");
         }
         var length = BinaryPrimitives.ReadUInt32LittleEndian(header);
         // An absurd length is how a stray writer announces itself; a usbmuxd
         // message is a few hundred bytes, never near a megabyte.
-        if (length is < 16 or > 1_048_576
-            || BinaryPrimitives.ReadUInt32LittleEndian(header[4..]) != 1
-            || BinaryPrimitives.ReadUInt32LittleEndian(header[8..]) != 8)
+        if (length is < MuxProtocol.HeaderBytes or > MuxProtocol.MaxPacketBytes
+            || BinaryPrimitives.ReadUInt32LittleEndian(header[4..]) != MuxProtocol.Version
+            || BinaryPrimitives.ReadUInt32LittleEndian(header[8..]) != MuxProtocol.PlistMessage)
         {
             throw new MuxWireException("not a usbmux plist packet");
         }
-        // The cap keeps the cast in range: 1_048_576 fits an int, so the body length is never
+        // The cap keeps the cast in range: MaxPacketBytes fits an int, so the body length is never
         // negative or overflowing.
-        return (int)length - 16;
+        return (int)length - MuxProtocol.HeaderBytes;
     }
 
     /// <summary>One message from its body.</summary>
-    public static MuxMessage Message(System.ReadOnlySpan<byte> body)
+    public static MuxMessage Message(ReadOnlySpan<byte> body)
     {
         var fields = MuxPlist.Parse(body);
         // The list rides under DeviceList rather than MessageType, so it is
         // looked for before MessageType.
         if (fields.TryGetValue("DeviceList", out var listValue)
-            && listValue is System.Collections.Generic.List<object> entries
-            && entries.TrueForAll(entry => entry is System.Collections.Generic.Dictionary<string, object>))
+            && listValue is List<object> entries
+            && entries.TrueForAll(entry => entry is Dictionary<string, object>))
         {
             return new MuxMessage.DeviceList(
-                entries.Cast<System.Collections.Generic.Dictionary<string, object>>()
+                entries.Cast<Dictionary<string, object>>()
                     .Select(Device)
                     .OfType<MuxDevice>()
                     .ToList());
@@ -108,7 +106,7 @@ public sealed class MuxDecoder
     }
 
     private static MuxDevice? Device(
-        System.Collections.Generic.Dictionary<string, object> fields)
+        Dictionary<string, object> fields)
     {
         // Without a DeviceID there is nothing to name the device by, so it is skipped; missing
         // Properties only leave the other fields empty.
@@ -117,7 +115,7 @@ public sealed class MuxDecoder
             return null;
         }
         var properties = fields.TryGetValue("Properties", out var value)
-                         && value is System.Collections.Generic.Dictionary<string, object> found
+                         && value is Dictionary<string, object> found
             ? found
             : [];
         return new MuxDevice(

@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace LanmeRia.Wire;
 
 /// <summary>A message on the cable. Every one encodes to exactly one
-/// protected frame (<see cref="UsbFrame.Encode" />).</summary>
+/// protected frame (<see cref="Encode" />).</summary>
 /// <remarks>
 /// An abstract record on purpose: pattern matching against it must be
 /// exhaustive, and every message type is a first-class value the tests
@@ -72,9 +72,9 @@ public abstract record UsbMessage
                 if (Kind is not null) { w.WriteString("kind", Kind); }
                 // Properties are written in alphabetical order; since this Hello is signed into a
                 // transcript, reordering these lines changes the bytes both sides must agree on.
-                w.WriteString("magic", "lanmeria-usb");
+                w.WriteString("magic", UsbWire.Magic);
                 w.WriteString("name", Name);
-                w.WriteNumber("v", 1);
+                w.WriteNumber("v", UsbWire.Version);
             });
 
             return new Writer(UsbKind.Hello).Bytes(body).Finish();
@@ -272,10 +272,10 @@ public abstract record UsbMessage
             // The version is compared as a number, so 1 and 1.0 both pass, while "1" as a string
             // fails the ValueKind check.
             if (fields.ValueKind != JsonValueKind.Object
-                || StringField(fields, "magic") != "lanmeria-usb"
+                || StringField(fields, "magic") != UsbWire.Magic
                 || !fields.TryGetProperty("v", out var version)
                 || version.ValueKind != JsonValueKind.Number
-                || version.GetDouble() != 1d
+                || version.GetDouble() != UsbWire.Version
                 || StringField(fields, "name") is not string name
                 || StringField(fields, "id") is not string id
                 || !UsbHello.Fits(name)

@@ -24,8 +24,8 @@ public static class UsbProof
         {
             return null;
         }
-        var name = Encoding.UTF8.GetBytes(hello.Id);
-        if (name.Length > ushort.MaxValue)
+        var id = Encoding.UTF8.GetBytes(hello.Id);
+        if (id.Length > ushort.MaxValue)
         {
             return null;
         }
@@ -38,9 +38,9 @@ public static class UsbProof
         foreach (var b in key.Span) message.Add(b);
         // The length prefix keeps id and name apart: id "ab" with name "c" and id "a" with name
         // "bc" sign different bytes.
-        message.Add((byte)(name.Length >> 8));
-        message.Add((byte)name.Length);
-        message.AddRange(name);
+        message.Add((byte)(id.Length >> 8));
+        message.Add((byte)id.Length);
+        message.AddRange(id);
         message.AddRange(Encoding.UTF8.GetBytes(hello.Name));
         return [.. message];
     }
