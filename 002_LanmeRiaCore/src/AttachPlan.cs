@@ -3,13 +3,13 @@ namespace LanmeRia.Core;
 /// source waits either the given delay or the default retry delay before it is picked again.</summary>
 sealed class AttachPlan
 {
-    TimeSpan dv;
+    TimeSpan retryDelay;
     readonly List<int> attached;
     readonly Dictionary<int, TimeSpan> notBefore;
     int? active;
     public AttachPlan(TimeSpan retryDelay)
     {
-        dv = retryDelay;
+        this.retryDelay = retryDelay;
         attached = new();
         notBefore = new();
     }
@@ -42,7 +42,7 @@ sealed class AttachPlan
     {
         if (active == id) active = null;
         // Detached ids get no wake time. Failing at 10s with a 5s default wakes the source at 15s.
-        if (attached.Contains(id)) notBefore[id] = now + (wait ?? dv);
+        if (attached.Contains(id)) notBefore[id] = now + (wait ?? retryDelay);
     }
     public bool IsActive(int id) => active == id;
     /// <summary>Earliest sleeping retry, or null while a source is active.</summary>

@@ -44,7 +44,7 @@ public sealed class AudioReceiver : IAsyncDisposable
     /// <summary>Last session and sequence heard per device, when more than one may play.</summary>
     private readonly Dictionary<string, (uint Session, uint Seq)> deviceSeqs = new(StringComparer.Ordinal);
 
-    public System.Net.IPAddress ListenAddress { get; init; } = IPAddress.IPv6Any;
+    public IPAddress ListenAddress { get; init; } = IPAddress.IPv6Any;
     public Func<int> Seats { get; init; } = () => 1;
     /// <summary>
     /// Paired and permitted, keyed the way <c>IdentifyToken</c> keys devices. Read
@@ -288,15 +288,15 @@ public sealed class AudioReceiver : IAsyncDisposable
         this.windowPackets++;
         // The rate is published once a second or more has passed; e.g. 50 packets in 1.02 s give
         // PktsPerSec 50 and restart the window.
-        var adjacent = now - this.windowStart >= TimeSpan.FromSeconds(1) ? this.windowPackets : (int?)null;
-        if (adjacent is not null) { this.windowPackets = 0; this.windowStart = now; }
+        var windowRate = now - this.windowStart >= TimeSpan.FromSeconds(1) ? this.windowPackets : (int?)null;
+        if (windowRate is not null) { this.windowPackets = 0; this.windowStart = now; }
         Count(c => c with
         {
             Packets = c.Packets + 1, Seq = seq, Sender = sender ?? c.Sender,
             PktBytes = body.Length - 8,
             PktMin = c.PktMin == 0 ? body.Length : Math.Min(c.PktMin, body.Length),
             PktMax = Math.Max(c.PktMax, body.Length),
-            PktsPerSec = adjacent ?? c.PktsPerSec
+            PktsPerSec = windowRate ?? c.PktsPerSec
         });
         // A throwing handler is logged so the receive loop keeps running.
         try { this.Samples?.Invoke(chunk); }
@@ -444,6 +444,6 @@ public static class CableRoutes
         var query = path.IndexOf('?', StringComparison.Ordinal);
         // Only the part before '?' is matched, exactly and case-sensitively, and the method must
         // match too.
-        return Allowed.TryGetValue(query < 0 ? path : path[..query], out var as_) && as_ == method;
+        return Allowed.TryGetValue(query < 0 ? path : path[..query], out var allowed) && allowed == method;
     }
 }

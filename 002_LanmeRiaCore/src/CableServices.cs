@@ -32,7 +32,7 @@ public sealed class CableServices : ICableServices
     }
 
     /// <summary>A new cable session: a new session number, and the phone marked seen.</summary>
-    public void SessionStarted(LanmeRia.Wire.UsbMessage.Hello phone)
+    public void SessionStarted(UsbMessage.Hello phone)
     {
         Interlocked.Increment(ref this.session);
         // Read without locks from other cable calls, hence the volatile access.
@@ -47,7 +47,7 @@ public sealed class CableServices : ICableServices
         this.desk.CableSessionEnded();
     }
 
-    public int Frame(LanmeRia.Wire.UsbMessage.Frame frame) =>
+    public int Frame(UsbMessage.Frame frame) =>
         this.frames.AcceptCable(frame.Jpeg, frame.Mount, frame.Thermal, frame.Pressure,
             Volatile.Read(ref this.phoneId) ?? AudioReceiver.CableSender);
 

@@ -6,6 +6,7 @@ using System.IO.Pipelines;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using LanmeRia.Wire;
 
 namespace LanmeRia.Core;
 
@@ -357,7 +358,7 @@ public sealed class FrameReceiver : IAsyncDisposable
                     Limits.MaxHeadBytes);
             // A head split across segments is copied into a pooled array so it can be parsed as
             // one span.
-            var bytes = System.Buffers.ArrayPool<byte>.Shared.Rent(length);
+            var bytes = ArrayPool<byte>.Shared.Rent(length);
             try
             {
                 buffer.Slice(0, length).CopyTo(bytes);
@@ -366,15 +367,15 @@ public sealed class FrameReceiver : IAsyncDisposable
             }
             finally
             {
-                System.Buffers.ArrayPool<byte>.Shared.Return(bytes);
+                ArrayPool<byte>.Shared.Return(bytes);
             }
         }
 
         private async Task<bool> HandleAsync(HttpHead head)
         {
             // Pairing is checked before the route, so an unpaired sender only ever gets 401.
-            var device = receiver.desk.Identify(ip, head.Field("X-LanmeRia-Token"),
-                head.Field("X-LanmeRia-Device"));
+            var device = receiver.desk.Identify(ip, head.Field(Headers.Token),
+                head.Field(Headers.Device));
             if (device is null)
             {
                 receiver.Count(c => c with { RejectedUnpaired = c.RejectedUnpaired + 1 });
@@ -425,7 +426,7 @@ public sealed class FrameReceiver : IAsyncDisposable
             phase = Phase.Body;
             var keepAlive = false;
             // Rented arrays can be longer than asked, so every use slices to length.
-            var body = System.Buffers.ArrayPool<byte>.Shared.Rent((int)length);
+            var body = ArrayPool<byte>.Shared.Rent((int)length);
             try
             {
                 if (!await ReadBodyAsync(body.AsMemory(0, (int)length)).ConfigureAwait(false))
@@ -469,7 +470,7 @@ public sealed class FrameReceiver : IAsyncDisposable
             }
             finally
             {
-                System.Buffers.ArrayPool<byte>.Shared.Return(body);
+                ArrayPool<byte>.Shared.Return(body);
             }
             return keepAlive;
         }

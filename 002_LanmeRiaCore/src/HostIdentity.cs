@@ -37,10 +37,10 @@ public sealed class HostIdentity : IHostIdentity
             keys.Save(IdKey, Encoding.UTF8.GetBytes(id));
         }
 
-        var sign = keys.Load(SignerKey);
+        var storedKey = keys.Load(SignerKey);
         // A stored key that FromPrivate cannot turn into a signer (null) is replaced by a new one,
         // which is saved at once.
-        var signer = sign is not null ? UsbSigner.FromPrivate(sign) : null;
+        var signer = storedKey is not null ? UsbSigner.FromPrivate(storedKey) : null;
         if (signer is null)
         {
             signer = UsbSigner.Create();

@@ -79,7 +79,7 @@ public sealed class HttpHead
 
     /// <summary>True when this was sent over loopback through the cable path.</summary>
     public bool IsCable(string? fromIp) =>
-        IpCanon.IsLoopback(fromIp) && Field("X-LanmeRia-Cable") is not null;
+        IpCanon.IsLoopback(fromIp) && Field(Headers.Cable) is not null;
 
     public static HttpHeadResult TryParse(ReadOnlySpan<byte> buffer, out HttpHead? head,
         out int headLength, int maxHeadBytes = 16384)
@@ -96,20 +96,20 @@ public sealed class HttpHead
             return buffer.Length < maxHeadBytes ? HttpHeadResult.NeedMore : HttpHeadResult.TooLarge;
         }
 
-        var head0 = buffer[..end];
+        var rest = buffer[..end];
         var lines = new List<string>();
         while (true)
         {
-            var i = head0.IndexOf("\r\n"u8);
+            var i = rest.IndexOf("\r\n"u8);
             if (i < 0)
             {
                 break;
             }
-            lines.Add(Encoding.UTF8.GetString(head0[..i]));
-            head0 = head0[(i + 2)..];
+            lines.Add(Encoding.UTF8.GetString(rest[..i]));
+            rest = rest[(i + 2)..];
         }
         // The last line has no CRLF after it, because the slice stops at the blank line.
-        lines.Add(Encoding.UTF8.GetString(head0));
+        lines.Add(Encoding.UTF8.GetString(rest));
 
         // Exactly three space-separated parts; a doubled space yields an empty part and is
         // Malformed.

@@ -65,16 +65,15 @@ public sealed partial class MicAligner {
                 total += x[index] * y[index + lag];
             }
             double all = count;
-            // Despite the name, this is the sum of x over the range, not its mean.
-            double mean = sumX[last] - sumX[first];
-            double squares = sumXx[last] - sumXx[first];
+            double rangeX = sumX[last] - sumX[first];
+            double squaresX = sumXx[last] - sumXx[first];
             // y is read shifted by lag, so its prefix sums are taken at first + lag and last +
             // lag.
-            double sumBoth = sumY[last + lag] - sumY[first + lag];
-            double boths = sumYy[last + lag] - sumYy[first + lag];
-            double cross = total - mean * sumBoth / all;
-            double varianceX = squares - mean * mean / all;
-            double varianceY = boths - sumBoth * sumBoth / all;
+            double rangeY = sumY[last + lag] - sumY[first + lag];
+            double squaresY = sumYy[last + lag] - sumYy[first + lag];
+            double cross = total - rangeX * rangeY / all;
+            double varianceX = squaresX - rangeX * rangeX / all;
+            double varianceY = squaresY - rangeY * rangeY / all;
             // A flat stretch on either side leaves the result 0 instead of dividing by a near-zero
             // variance.
             if (varianceX > 1e-12 && varianceY > 1e-12) {

@@ -14,7 +14,7 @@ namespace LanmeRia.Core;
 /// </remarks>
 public sealed class MicChains {
     /// <summary>Samples per block: 10 ms at 48 kHz.</summary>
-    private const int Block = 480;
+    private const int Block = MicAutomix.BlockSamples;
 
     /// <summary>One device's processed block, raised after the pull that made it.</summary>
     public event Action<string, ReadOnlyMemory<float>>? BlockReady;
@@ -280,7 +280,7 @@ public sealed class MicChains {
             // Made once, the first time a trim is asked for, and kept for later blocks even when
             // the trim returns to 0.
             if (this.resampler is null && ppm != 0) {
-                this.resampler = new LinearResampler(48_000);
+                this.resampler = new LinearResampler(MicAutomix.SampleRate);
             }
             if (this.resampler is null) {
                 return this.PullInto(into);
@@ -295,12 +295,12 @@ public sealed class MicChains {
                 // again.
                 this.pulled = new short[into.Length * 2];
             }
-            Span<short> s = this.pulled.AsSpan(0, into.Length);
-            int heard = this.Buffer.Pull(s);
+            Span<short> shorts = this.pulled.AsSpan(0, into.Length);
+            int heard = this.Buffer.Pull(shorts);
             // Floats in -1..1 at full scale.
-            for (int i = 0; i < s.Length; i++) {
+            for (int i = 0; i < shorts.Length; i++) {
                 // Divided by 32768 so -32768 maps to exactly -1.
-                into[i] = s[i] / 32768f;
+                into[i] = shorts[i] / 32768f;
             }
             return heard;
         }

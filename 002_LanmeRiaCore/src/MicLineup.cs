@@ -19,7 +19,7 @@ public sealed class MicLineup
 	public const int MinChangeSamples = 240;
 	// 0.3s of delay per device. Past that something else is wrong and the buffers
 	// would grow without bound.
-	public const int MaxDelaySamples = 14400;
+	public const int MaxDelaySamples = DelayLine.MaxDelaySamples;
 
 	// When the devices were last measured against the reference. Null until a timer
 	// has run at least once — the first tick only starts the clock, it does not

@@ -22,7 +22,7 @@ public sealed class MuxClient(EndPoint mux) : IMux
 
     /// <summary>usbmuxd's rendezvous: <c>127.0.0.1:27015</c>.</summary>
     public static IPEndPoint AppleMobileDevice =>
-        new(IPAddress.Loopback, 27015);
+        new(IPAddress.Loopback, Ports.Mux);
 
     /// <summary>Where <see cref="ConnectAsync"/> dials.</summary>
     public EndPoint EndPoint => mux;
@@ -159,7 +159,7 @@ public sealed class MuxClient(EndPoint mux) : IMux
                 timeout.Token).ConfigureAwait(false);
 
             // Header buffer; BodyLength reads the body size from these 16 bytes.
-            var buffer = new byte[16];
+            var buffer = new byte[MuxProtocol.HeaderBytes];
             while (true)
             {
                 await session.ReadExactlyAsync(buffer, timeout.Token).ConfigureAwait(false);

@@ -17,9 +17,7 @@ public sealed class PairingCodeOwner
 	public PairingCodeOwner(PairingDesk desk)
 	{
 		this.desk = desk;
-#pragma warning disable IDE0330
 		gate = new Lock();
-#pragma warning restore IDE0330
 		// One slot per CodeAsker value, indexed by its integer value; an asker outside that range
 		// throws.
 		wanted = new bool[2];
@@ -67,7 +65,7 @@ public sealed class PairingDesk
 	/// <summary>
 	/// The longest phone name the host keeps, in text elements.
 	/// </summary>
-	public const int LongestPhoneName = 64;
+	public const int LongestPhoneName = UsbHello.MostTextElements;
 
 	/// <summary>
 	/// How long a shown code stays valid after it was last shown.
@@ -165,7 +163,7 @@ public sealed class PairingDesk
 	}
 
 	/// <summary>
-	/// The four-digit code to show on screen, or null while the code is
+	/// The six-digit code to show on screen, or null while the code is
 	/// locked out. A code that has been showing for under <see cref="ShowWindow"/>
 	/// is returned again, so the screen and the endpoint always agree.
 	/// </summary>
@@ -316,7 +314,7 @@ public sealed class PairingDesk
 		// the pairing list.
 		if (AdmitLoopback && IpCanon.IsLoopback(remoteIp))
 		{
-			return string.IsNullOrEmpty(device) ? "loopback" : device;
+			return string.IsNullOrEmpty(device) ? DeviceIdentity.Loopback : device;
 		}
 
 		return token is null ? null : PhoneIdFor(token);

@@ -204,8 +204,8 @@ public sealed class StudioControl
                          && cornerElement.ValueKind == JsonValueKind.String
                 ? StudioNames.CornerNamed(cornerElement.GetString()) : null;
             // Both keys must name known values; one unknown value discards the whole saved room.
-            return layout is { } lay && corner is { } corn
-                ? baseScene with { Layout = lay, Corner = corn }
+            return layout is { } knownLayout && corner is { } knownCorner
+                ? baseScene with { Layout = knownLayout, Corner = knownCorner }
                 : baseScene;
         } catch (Exception exception) when (exception is JsonException or InvalidOperationException) {
             return baseScene;

@@ -59,7 +59,7 @@ public sealed record StudioPanel(
 
         // Whether the picture put the device up, or it is simply the one selected.
         var drawn = view.Active
-            ? StudioGeometry.Tiles(view.Scene, 1920, 1080).Select(t => t.Device)
+            ? StudioGeometry.Tiles(view.Scene, StudioGeometry.CanvasWidth, StudioGeometry.CanvasHeight).Select(t => t.Device)
                 .OfType<string>()
                 .ToHashSet(StringComparer.Ordinal)
             : null;
@@ -112,7 +112,7 @@ public sealed record StudioPanel(
             StatusPill: view.Active ? StudioWords.OnCamera : StudioWords.TurnOnTwo,
             Hint: StudioWords.Hint(view.Scene, devices),
             ShowAddTile: code is not null,
-            AddCode: code is null ? null : LanmeRia.Wire.PairingCode.Display(code),
+            AddCode: code is null ? null : PairingCode.Display(code),
             AddInvite: code is null ? null : inviteLink?.Invoke(code));
     }
 }

@@ -108,7 +108,7 @@ public sealed class StudioSeats
     /// Linear instead of a sort with a comparator: the first subscriber that is better replaces the
     /// current best one and no other order needs building to find it.
     /// </summary>
-    public (int, string)? GuestPass(DateTimeOffset now)
+    public (int Seats, string Jws)? GuestPass(DateTimeOffset now)
     {
         lock (gate)
         {
@@ -203,7 +203,7 @@ public sealed class StudioGuests
         // unconditionally.
         if (!SeatedAsGuest(phoneId)) return "";
         // The mark is sent even when no pass or no reply fields are available.
-        if (seats.GuestPass(clock()) is { } pass && GuestPass.ReplyFields(pass.Item1, pass.Item2) is { } fields)
+        if (seats.GuestPass(clock()) is { } pass && GuestPass.ReplyFields(pass.Seats, pass.Jws) is { } fields)
             return Word + fields;
         return Word;
     }

@@ -146,7 +146,7 @@ public sealed class StudioPopUp
 public sealed class StudioSeatCount
 {
     /// <summary>The most seats there can be.</summary>
-    public const int Most = 4;
+    public const int Most = StudioControl.MaxDevices;
 
     /// <summary>
     /// Starts at one seat, the least Set allows.

@@ -18,7 +18,7 @@ namespace LanmeRia.Core;
 public sealed class UsbBridge : IAsyncDisposable
 {
     /// <summary>The port the phone listens on.</summary>
-    public ushort PhonePort { get; init; } = 8795;
+    public ushort PhonePort { get; init; } = Ports.PhoneUsb;
 
     private readonly IMux mux;
     private readonly ICableServices services;
@@ -295,7 +295,7 @@ public sealed class UsbBridge : IAsyncDisposable
             case UsbMessage.Challenge challenge:
                 // A second challenge, or a nonce not exactly 32 bytes long, falls through to the
                 // out-of-turn ending.
-                if (from.AnsweredChallenge || challenge.Nonce.Length != 32) break;
+                if (from.AnsweredChallenge || challenge.Nonce.Length != UsbProof.NonceBytes) break;
                 from.AnsweredChallenge = true;
                 // The signature covers this session's own hello along with the nonce.
                 return new UsbMessage.Proof(identity.Signer.Sign(challenge.Nonce, from.Hello));
