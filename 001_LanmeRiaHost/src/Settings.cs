@@ -7,7 +7,7 @@ using LanmeRia.Core;
 namespace LanmeRia.Host;
 
 /// <summary>
-/// Programos nustatymai, laikomi JSON faile.
+/// The program's settings, kept in a JSON file.
 /// </summary>
 public sealed class Settings : ISettings
 {
@@ -24,7 +24,7 @@ public sealed class Settings : ISettings
 
     private readonly string path;
     private readonly Action<string>? log;
-    private readonly System.Threading.Lock gate = new();
+    private readonly Lock gate = new();
     /// <summary>
     /// Replaced whole under gate on each change, never mutated in place, so a getter sees either
     /// the old or the new record.
@@ -38,7 +38,7 @@ public sealed class Settings : ISettings
         this.log = log;
     }
 
-    /// <summary>Nuskaito nustatymus; failo nėra arba jis sugadintas — gaunami numatytieji, o klaida įrašoma į log.</summary>
+    /// <summary>Reads the settings; a missing or damaged file gives the defaults, and the error goes to the log.</summary>
     public static Settings Load(string path, Action<string>? log = null)
     {
         Stored? stored = null;
@@ -58,21 +58,21 @@ public sealed class Settings : ISettings
         return new(path, stored ?? new Stored(), log);
     }
 
-    /// <summary>Kada paskutinį kartą tikrintasi dėl atnaujinimo.</summary>
+    /// <summary>When an update was last checked for.</summary>
     public DateTimeOffset? LastUpdateCheck
     {
         get { using (gate.EnterScope()) return stored.LastUpdateCheck; }
         set => Change(s => s with { LastUpdateCheck = value });
     }
 
-    /// <summary>Ar nuotrauka apverčiama.</summary>
+    /// <summary>Whether the picture is mirrored.</summary>
     public bool MirrorPicture
     {
         get { using (gate.EnterScope()) return stored.MirrorPicture; }
         set => Change(s => s with { MirrorPicture = value });
     }
 
-    /// <summary>Studijos scenos išdėstymas (JSON objektas).</summary>
+    /// <summary>The studio scene's arrangement (a JSON object).</summary>
     public string? StudioScene
     {
         get { using (gate.EnterScope()) return stored.StudioScene?.GetRawText(); }

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace LanmeRia.Host;
 
 /// <summary>
-/// Paleistis kartu su Windows — reikšmė <c>HKCU\...\Run\LanmeRia</c> su programos paleidimo komanda.
+/// Starting with Windows: the value <c>HKCU\...\Run\LanmeRia</c> holding the program's start command.
 /// </summary>
 public sealed class StartWithWindows
 {
@@ -24,7 +24,7 @@ public sealed class StartWithWindows
         this.exePath = exePath;
     }
 
-    /// <summary>Ką LanmeRia įrašo į Run raktą — programa paleidžiama su vėliava <see cref="TrayFlag"/>.</summary>
+    /// <summary>What LanmeRia writes into the Run key: the program started with the <see cref="TrayFlag"/> flag.</summary>
     public string Command => "\"" + exePath + "\" " + TrayFlag;
 
     public bool IsOn
@@ -72,7 +72,7 @@ public sealed class StartWithWindows
     }
 }
 
-/// <summary>Vieno Run rakto reikšmės skaitymas ir rašymas — atskirtas nuo <see cref="HkcuRunKey"/>, kad elgsena galėtų būti tikrinama testuose.</summary>
+/// <summary>Reading and writing one value of the Run key, kept apart from <see cref="HkcuRunKey"/> so the behaviour can be checked in tests.</summary>
 public interface IRunKey
 {
     string? Read(string name);
@@ -82,7 +82,7 @@ public interface IRunKey
     void Delete(string name);
 }
 
-/// <summary><c>HKEY_CURRENT_USER</c> — ne LocalMachine: į jį naudotojas gali rašyti, neprašydamas administratoriaus teisių.</summary>
+/// <summary><c>HKEY_CURRENT_USER</c>, not LocalMachine: the user can write to it without asking for administrator rights.</summary>
 public sealed class HkcuRunKey : IRunKey
 {
     private const string Key = @"Software\Microsoft\Windows\CurrentVersion\Run";
