@@ -76,10 +76,10 @@ public partial class App : System.Windows.Application
     {
         var link = runtime?.Link;
         if (link is null || !link.Connected)
-            return "Not connected";
+            return Words.NotConnected;
         // An empty PhoneName falls back to the generic name, e.g. "iPhone or iPad · Wi-Fi".
-        return (link.PhoneName.Length > 0 ? link.PhoneName : "iPhone or iPad")
-            + " · " + (link.Route == LinkRoute.Cable ? "Cable" : "Wi-Fi");
+        return (link.PhoneName.Length > 0 ? link.PhoneName : Words.AnyPhone)
+            + " · " + (link.Route == LinkRoute.Cable ? Words.Cable : Words.WiFi);
     }
 
     private string DevicesLine()

@@ -1,4 +1,5 @@
 using System.Threading;
+using LanmeRia.Core;
 
 namespace LanmeRia.Host;
 
@@ -13,17 +14,17 @@ public sealed class CameraFeed : IDeviceUse, IDisposable
     /// Frames are dropped unless their device matches OnlyDevice, which is read again on every
     /// frame.
     /// </summary>
-    private readonly LanmeRia.Core.FrameReceiver frames;
+    private readonly FrameReceiver frames;
     private readonly FrameComposer composer;
     private readonly FrameShareWriter writer;
     private readonly AutoResetEvent wake = new(false);
-    private readonly System.Threading.Thread thread;
+    private readonly Thread thread;
     private readonly Lock gate = new();
     /// <summary>
     /// Holds one 1920x1080 NV12 frame: a full-size luma plane plus a half-size chroma plane,
     /// 1920*1080*3/2 = 3,110,400 bytes.
     /// </summary>
-    private readonly byte[] nv12 = new byte[1920 * 1080 * 3 / 2];
+    private readonly byte[] nv12 = new byte[FrameShareLayout.FrameBytes];
     /// <summary>
     /// Written only by OnFrame under the gate. Only the latest JPEG is kept, so a frame that
     /// arrives before the loop takes the last one replaces it.
@@ -116,12 +117,12 @@ public sealed class CameraFeed : IDeviceUse, IDisposable
         }
     }
 
-    public CameraFeed(LanmeRia.Core.FrameReceiver frames, FrameComposer composer, FrameShareWriter writer)
+    public CameraFeed(FrameReceiver frames, FrameComposer composer, FrameShareWriter writer)
     {
         this.frames = frames;
         this.composer = composer;
         this.writer = writer;
-        thread = new System.Threading.Thread(Run) { IsBackground = true, Name = "LanmeRia Camera feed" };
+        thread = new Thread(Run) { IsBackground = true, Name = "LanmeRia Camera feed" };
     }
 
     public void Start()
@@ -140,7 +141,7 @@ public sealed class CameraFeed : IDeviceUse, IDisposable
         thread.Start();
     }
 
-    private void OnFrame(LanmeRia.Core.ReceivedFrame frame)
+    private void OnFrame(ReceivedFrame frame)
     {
         var only = OnlyDevice();
         if (only is not null && !string.Equals(frame.Device, only, StringComparison.Ordinal))

@@ -81,13 +81,13 @@ public sealed class CameraSectionGuard : IDisposable
             }
 
             var ours = writer.Seq;
-            var named = writer.LastWrittenSeq;
+            var lastWritten = writer.LastWrittenSeq;
             var foreign = writer.ForeignWrites;
             var now = clock();
 
             // The section's sequence moved ahead of this writer's last write, or its foreign-write count changed.
             if (seenBefore
-                && ((ours != lastSeen && ours > named) || foreign != lastForeignWrites))
+                && ((ours != lastSeen && ours > lastWritten) || foreign != lastForeignWrites))
             {
                 foreignAt = now;
             }

@@ -13,8 +13,8 @@ namespace LanmeRia.Host;
 public sealed partial class FrameComposer : IDisposable
 {
     /// <summary>The size of the published frame.</summary>
-    public const int Width = 1920;
-    public const int Height = 1080;
+    public const int Width = FrameShareLayout.Width;
+    public const int Height = FrameShareLayout.Height;
     public const int Nv12Bytes = Width * Height * 3 / 2;
 
     private Wic.IWICImagingFactory? factory;
@@ -55,7 +55,7 @@ public sealed partial class FrameComposer : IDisposable
         return true;
     }
 
-    private readonly uint[] fill = new uint[2304];
+    private readonly uint[] fill = new uint[FillWidth * FillHeight];
 
     /// <summary>
     /// Decodes one tile into a caller's <c>width * height</c> BGRA buffer: fitted into it with the
@@ -147,12 +147,12 @@ public sealed partial class FrameComposer : IDisposable
                 {
                     // Cover: not WIC's floor, which is one pixel less than covering — a surface the
                     // send pump's encoder then dimensioned 255x66 for a 256x67 tile.
-                    double fill = Math.Max((double)width / fw, (double)height / fh);
+                    double scale = Math.Max((double)width / fw, (double)height / fh);
                     // Example: a 1920x1080 JPEG into a 256x67 tile scales by max(0.1333, 0.0620) =
                     // 0.1333 to 256x144, and the crop rect is x 0, y 38, 256x67. Max keeps the
                     // scaled size at least the tile's, so the crop stays inside it.
-                    sw = Math.Max(width, (int)Math.Round(fw * fill, MidpointRounding.AwayFromZero));
-                    sh = Math.Max(height, (int)Math.Round(fh * fill, MidpointRounding.AwayFromZero));
+                    sw = Math.Max(width, (int)Math.Round(fw * scale, MidpointRounding.AwayFromZero));
+                    sh = Math.Max(height, (int)Math.Round(fh * scale, MidpointRounding.AwayFromZero));
                     rect = new Wic.Rect { X = (sw - width) / 2, Y = (sh - height) / 2, Width = width, Height = height };
                     tile = pixelsPointer;
                     placed = new PixelRect(0, 0, width, height);

@@ -375,10 +375,10 @@ public sealed record HostOptions
     /// <summary>The name seats answer with, instead of the machine's.</summary>
     public string? Name { get; init; }
 
-    public ushort CommandPort { get; init; } = 8793;
-    public ushort FramePort { get; init; } = 8794;
-    public ushort AudioPort { get; init; } = 8796;
-    public System.Net.IPEndPoint Mux { get; init; } = MuxClient.AppleMobileDevice;
+    public ushort CommandPort { get; init; } = Ports.Command;
+    public ushort FramePort { get; init; } = Ports.Frame;
+    public ushort AudioPort { get; init; } = Ports.Audio;
+    public IPEndPoint Mux { get; init; } = MuxClient.AppleMobileDevice;
 
     /// <summary>Where to write a frame capture.</summary>
     public string? Snapshots { get; init; }
@@ -390,7 +390,7 @@ public sealed record HostOptions
     /// Only the default command port advertises, so a test host on another port stays out of
     /// discovery.
     /// </summary>
-    public bool Advertises => CommandPort == 8793;
+    public bool Advertises => CommandPort == Ports.Command;
 
     public int? DebugSeats { get; init; }
 
@@ -486,7 +486,7 @@ public sealed record HostOptions
                     break;
                 // Port 0 is refused; an address with no port parses with port 0 and is refused
                 // too.
-                case "--mux" when System.Net.IPEndPoint.TryParse(value, out var mux) && mux.Port > 0:
+                case "--mux" when IPEndPoint.TryParse(value, out var mux) && mux.Port > 0:
                     options = options with { Mux = mux, };
                     break;
                 default:

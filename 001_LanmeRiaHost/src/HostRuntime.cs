@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
 using LanmeRia.Core;
-using LanmeRia.Host;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using LanmeRia.Wire;
@@ -192,7 +191,7 @@ public sealed class HostRuntime : IAsyncDisposable
         }
         else
         {
-            Log.Write($"dns-sd: not advertising: command port {options.CommandPort} is not 8793, so this is a test host");
+            Log.Write($"dns-sd: not advertising: command port {options.CommandPort} is not {Ports.Command}, so this is a test host");
         }
         Log.Write($"LanmeRia {Version}: {Identity.Name} (id {Identity.Id}), commands :{CommandServer.Port}, frames :{Frames.Port}, audio :{Audio.Port}, " +
                   $"cable through usbmux at {options.Mux}");
@@ -240,13 +239,13 @@ public sealed class HostRuntime : IAsyncDisposable
 
                 // SeatedDevices is read again here rather than reused, so the logged list is the
                 // one current after the seat update.
-                var device = Frames.SeatedDevices();
+                var seatedNow = Frames.SeatedDevices();
                 // Ordinal comparison in order, so the "seated" line appears only when the list or
                 // its order changes, not every second.
-                if (!device.SequenceEqual(seatedLogged, StringComparer.Ordinal))
+                if (!seatedNow.SequenceEqual(seatedLogged, StringComparer.Ordinal))
                 {
-                    seatedLogged = device;
-                    Log.Write("seated: " + (device.Count == 0 ? "none" : string.Join(", ", device)));
+                    seatedLogged = seatedNow;
+                    Log.Write("seated: " + (seatedNow.Count == 0 ? "none" : string.Join(", ", seatedNow)));
                 }
             }
         }

@@ -38,17 +38,17 @@ public partial class HostView : UserControl
     /// <summary>Shows the given screen state.</summary>
     public void Show(Screen screen)
     {
-        var settingUp = screen.Page == Page.Connected;
+        var connected = screen.Page == Page.Connected;
         // Exactly one of the two cards is visible at a time.
-        CodeCard.Visibility = settingUp ? Visibility.Collapsed : Visibility.Visible;
-        ConnectedCard.Visibility = settingUp ? Visibility.Visible : Visibility.Collapsed;
+        CodeCard.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
+        ConnectedCard.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
 
         ShowQr(screen.InviteLink);
 
         // The prompt mentions scanning only when both a code and a drawable QR exist. The digits
         // shrink to 36 to fit beside the QR.
         var printed = screen.CodeText is not null && qr is not null;
-        ShowCode(screen.CodeText, printed ? "and scan this, or enter the code" : "and enter this code");
+        ShowCode(screen.CodeText, printed ? Words.WaitingScan : Words.WaitingCode);
         CodeDigits.FontSize = printed ? 36 : 52;
 
         // The card for anything odd: what it means and what to do about it.
@@ -60,10 +60,10 @@ public partial class HostView : UserControl
             var words = Words.Problem(advice);
             ProblemTitle.Text = words.Title;
             ProblemDetail.Text = words.Detail;
-            ProblemDetail.Visibility = settingUp ? Visibility.Collapsed : Visibility.Visible;
+            ProblemDetail.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
             // When the detail is hidden, this bottom margin replaces the spacing the detail would
             // have given above the button.
-            ProblemTitle.Margin = new Thickness(0, 0, 0, settingUp ? 10 : 0);
+            ProblemTitle.Margin = new Thickness(0, 0, 0, connected ? 10 : 0);
             ProblemButton.Content = words.Action;
             problemLink = words.Link;
             ProblemCard.Visibility = Visibility.Visible;
@@ -89,7 +89,7 @@ public partial class HostView : UserControl
 
         PhoneName.Text = screen.PhoneName;
         StatusLine.Text = screen.StatusLine;
-        PhoneIcon.Opacity = settingUp ? 1 : 0.6;
+        PhoneIcon.Opacity = connected ? 1 : 0.6;
     }
 
     void ShowStudio(Screen screen)
@@ -116,7 +116,7 @@ public partial class HostView : UserControl
 
         StudioDisc.Background = (Brush)FindResource(takeable ? "Lime" : "Raised");
         StudioIcon.Foreground = (Brush)FindResource(takeable ? "OnLime" : "Muted");
-        StudioTitle.Text = takeable ? "Open Studio" : "Duo or Studio shows them together";
+        StudioTitle.Text = takeable ? Words.OpenStudio : Words.NeedsPlan;
         StudioSubtitle.Text = screen.StudioSubtitle ?? "";
         StudioChevron.Visibility = takeable ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -196,8 +196,8 @@ public partial class HostView : UserControl
         var link = Words.MicLink(state);
         if (link is not null)
         {
-            MicLine.Inlines.Add(new Run("For the mic, install VB-CABLE (free) from "));
-            var hyperlink = new Hyperlink(new Run("vb-audio.com")) { Foreground = (Brush)FindResource("Lilac") };
+            MicLine.Inlines.Add(new Run(Words.MicInstallLead));
+            var hyperlink = new Hyperlink(new Run(Words.MicInstallSite)) { Foreground = (Brush)FindResource("Lilac") };
             // The link is captured from the state that built this line. It goes out through
             // ProblemAction, the same path as the problem card's button.
             hyperlink.Click += (_, _) => ProblemAction?.Invoke(link);

@@ -122,10 +122,10 @@ public partial class MainWindow
         var window = new WindowInteropHelper(this).Handle;
         int dark = 1;
         int caption = 0x001F1816;
-        int border = 0x00EEF2F1;
-        DwmSetWindowAttribute(window, 20, ref dark, sizeof(int));
-        DwmSetWindowAttribute(window, 35, ref caption, sizeof(int));
-        DwmSetWindowAttribute(window, 36, ref border, sizeof(int));
+        int text = 0x00EEF2F1;
+        DwmSetWindowAttribute(window, StudioWindow.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
+        DwmSetWindowAttribute(window, StudioWindow.DWMWA_CAPTION_COLOR, ref caption, sizeof(int));
+        DwmSetWindowAttribute(window, StudioWindow.DWMWA_TEXT_COLOR, ref text, sizeof(int));
     }
 
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]

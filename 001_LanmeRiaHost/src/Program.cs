@@ -16,7 +16,7 @@ internal static class Program
             // Parent-process id -1 attaches to the console that launched the program, so the error
             // can be seen from a GUI-subsystem build.
             if (OperatingSystem.IsWindows()) AttachConsole(-1);
-            Console.Error.WriteLine("LanmeRia: " + error + "\nusage: LanmeRia [--tray] [--headless [--seconds N]] [--state <dir>] [--name <PC name>] [--command-port 8793] [--frame-port 8794] [--audio-port 8796] [--mux 127.0.0.1:27015] [--snapshots <dir>] [--no-camera]\n       LanmeRia --install-camera | --remove-camera | --quit | --install-vbcable | --start-for-user\n       | --finish-camera | --undo-install-camera   (the installer's steps)");
+            Console.Error.WriteLine("LanmeRia: " + error + "\n" + HostOptions.Usage);
             return 2;
         }
 

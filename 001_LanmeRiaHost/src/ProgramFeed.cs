@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Threading;
 using LanmeRia.Core;
 
@@ -14,7 +15,7 @@ namespace LanmeRia.Host;
 /// </remarks>
 public sealed class ProgramFeed : IDisposable
 {
-    private const int Width = 1920, Height = 1080, SnapshotWidth = Width / 2, SnapshotHeight = Height / 2;
+    private const int Width = StudioGeometry.CanvasWidth, Height = StudioGeometry.CanvasHeight, SnapshotWidth = Width / 2, SnapshotHeight = Height / 2;
     private const int ThumbWidth = 640, ThumbHeight = 360;
 
     /// <summary>One turn a frame at 30 frames a second; a turn that takes longer is an overrun.</summary>
@@ -180,8 +181,8 @@ public sealed class ProgramFeed : IDisposable
     private static byte[] Half(byte[] bgra)
     {
         var half = new byte[SnapshotWidth * SnapshotHeight * 4];
-        var from = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(bgra.AsSpan());
-        var to = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(half.AsSpan());
+        var from = MemoryMarshal.Cast<byte, uint>(bgra.AsSpan());
+        var to = MemoryMarshal.Cast<byte, uint>(half.AsSpan());
         for (int y = 0; y < SnapshotHeight; y++)
             for (int x = 0; x < SnapshotWidth; x++)
                 to[y * SnapshotWidth + x] = from[y * 2 * Width + x * 2];

@@ -14,7 +14,7 @@ internal static class QrPicture
     public const double TargetDips = 150;
 
     /// <summary>The colour of a dark module, in the bitmap's blue, green, red order.</summary>
-    private static readonly (byte, byte, byte) Ink = (31, 24, 22);
+    private static readonly (byte Blue, byte Green, byte Red) Ink = (31, 24, 22);
 
     /// <summary>The code as an image: a square 1-pixel-per-module bitmap, to be shown scaled with
     /// nearest-neighbour interpolation so every module keeps its edge however many screen pixels
@@ -34,10 +34,10 @@ internal static class QrPicture
                 // Picture coordinates start at the outer margin; shifting by four puts the first
                 // module four pixels in, so the indexer is asked about margin positions too and
                 // must answer them as light.
-                bool dark = qr[x - 4, y - 4];
-                pixels[i + 0] = dark ? Ink.Item1 : (byte)255;
-                pixels[i + 1] = dark ? Ink.Item2 : (byte)255;
-                pixels[i + 2] = dark ? Ink.Item3 : (byte)255;
+                bool dark = qr[x - QrMatrix.QuietZone, y - QrMatrix.QuietZone];
+                pixels[i + 0] = dark ? Ink.Blue : (byte)255;
+                pixels[i + 1] = dark ? Ink.Green : (byte)255;
+                pixels[i + 2] = dark ? Ink.Red : (byte)255;
                 // Bgr32 ignores the fourth byte, but it stays filled so each pixel is four bytes
                 // wide and the stride of side * 4 matches.
                 pixels[i + 3] = 255;

@@ -29,7 +29,7 @@ public sealed record Screen
 
     public required string StatusLine { get; init; }
 
-    /// <summary>The pairing code exactly as it should read on screen (e.g. "ABC-DEF"), or null
+    /// <summary>The pairing code exactly as it should read on screen (e.g. "123 456"), or null
     /// when none is showing.</summary>
     public string? CodeText { get; init; }
 
@@ -139,8 +139,8 @@ public sealed record Screen
     /// </summary>
     private static List<string> OnCamera(StudioView studio) =>
         studio.Active
-            ? StudioGeometry.Tiles(studio.Scene, 1920, 1080)
-                .Select(tile => tile.Device).OfType<string>().Distinct(System.StringComparer.Ordinal).ToList()
+            ? StudioGeometry.Tiles(studio.Scene, StudioGeometry.CanvasWidth, StudioGeometry.CanvasHeight)
+                .Select(tile => tile.Device).OfType<string>().Distinct(StringComparer.Ordinal).ToList()
             : studio.SingleSource is { } one ? [one] : [];
 
     private static Screen OnePhone(
@@ -238,7 +238,7 @@ public static class Words
         ? MicPick : MicInstallLead + MicInstallSite;
 
     public static string? MicLink(DeviceState mic) =>
-        mic != default ? null : "https://vb-audio.com/Cable/";
+        mic != default ? null : VbCable.Link;
 
     /// <summary>
     /// Three fields show the version as major, minor and build.

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using LanmeRia.Core;
-using LanmeRia.Host;
 
 namespace LanmeRia.Host;
 

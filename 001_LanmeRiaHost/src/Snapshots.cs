@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using LanmeRia.Core;
+using LanmeRia.Wire;
 
 namespace LanmeRia.Host;
 
@@ -13,9 +14,9 @@ internal static class Snapshots
     /// Builds a pairing link for the sample host. The name, id and port are fixed, so the only
     /// thing that changes between snapshots is the code and the address list.
     /// </summary>
-    private static string Invite(string code, string[] addresses) => new LanmeRia.Wire.HostInvite(
-        "CALLETRO-AMD-PC", "3CE89F69-C2C6-4B03-91EE-3A4F0E4C3CDD", code, 8793, addresses,
-        "windows").ToUrl();
+    private static string Invite(string code, string[] addresses) => new HostInvite(
+        "CALLETRO-AMD-PC", "3CE89F69-C2C6-4B03-91EE-3A4F0E4C3CDD", code, Ports.Command, addresses,
+        HostIdentity.WindowsKind).ToUrl();
 
     /// <summary>
     /// Writes one PNG per host state and per studio arrangement into the folder, then returns 0 as
@@ -27,38 +28,38 @@ internal static class Snapshots
         // WPF needs an Application in the process before windows and resources can be built.
         // Creating one only when none exists keeps a second call from throwing.
         if (Application.Current is null) _ = new Application();
-        var phone = new LanmeRia.Core.PairedPhone("phone-1", "Calletro’s iPhone", new string('a', 64));
-        var offer = new LanmeRia.Core.UpdateOffer(new System.Version(0, 2, 0),
+        var phone = new PairedPhone("phone-1", "Calletro’s iPhone", new string('a', 64));
+        var offer = new UpdateOffer(new System.Version(0, 2, 0),
             new System.Uri("https://downloads.example/windows/LanmeRia-0.2.0.msi"), new string('b', 64));
 
         // Every later settings snapshot starts from this state. The two-phone one uses a
         // with-expression to copy it and replace only Forget and Devices.
         SettingsState settings = new(true, false, ForgetPlan.For(phone, [phone]), HostRuntime.Version);
-        var asking = LanmeRia.Core.HostLink.None;
+        var waiting = HostLink.None;
         // The plan for this screen is decided with no cable and one known phone. The cablePlugged
-        // and carryingPhone cases below pass null for the phone instead.
-        var cableAway = LanmeRia.Core.LinkPolicy.Decide(LanmeRia.Core.CableStatus.None, phone);
-        var cablePlugged = LanmeRia.Core.LinkPolicy.Decide(new LanmeRia.Core.CableStatus(true, "Calletro’s iPhone", false), null);
-        var carryingPhone = LanmeRia.Core.LinkPolicy.Decide(new LanmeRia.Core.CableStatus(false, "", true), null);
+        // and askingOwner cases below pass null for the phone instead.
+        var cableAway = LinkPolicy.Decide(CableStatus.None, phone);
+        var cablePlugged = LinkPolicy.Decide(new CableStatus(true, "Calletro’s iPhone", false), null);
+        var askingOwner = LinkPolicy.Decide(new CableStatus(false, "", true), null);
         var notInstalled = DeviceState.NotInstalled;
         Func<string, string> invite = code =>
             Snapshots.Invite(code, ["192.168.18.42", "fe80::1c2b:3a4d:5e6f:7081%12"]);
 
         Save(folder, "1-waiting",
-            Screen.Decide(asking, "482915", Advice.None, cameraAllowed: true, pictureLive: false, notInstalled, notInstalled, null, null, null, invite));
+            Screen.Decide(waiting, "482915", Advice.None, cameraAllowed: true, pictureLive: false, notInstalled, notInstalled, null, null, null, invite));
         Save(folder, "2-fix-public",
-            Screen.Decide(asking, "482915", Advice.PublicNetwork, true, false, notInstalled, notInstalled, null, null, null, invite));
+            Screen.Decide(waiting, "482915", Advice.PublicNetwork, true, false, notInstalled, notInstalled, null, null, null, invite));
         // The invite function returns null here, so the no-network screen is drawn with no link at
         // all.
         Save(folder, "3-fix-no-network",
-            Screen.Decide(asking, "482915", Advice.NoNetwork, true, false, notInstalled, notInstalled, null, null, null, _ => null));
+            Screen.Decide(waiting, "482915", Advice.NoNetwork, true, false, notInstalled, notInstalled, null, null, null, _ => null));
         Save(folder, "4-fix-camera",
-            Screen.Decide(asking, "482915", Advice.CameraPrivacyOff, false, false, notInstalled, notInstalled, null, null, null, invite));
+            Screen.Decide(waiting, "482915", Advice.CameraPrivacyOff, false, false, notInstalled, notInstalled, null, null, null, invite));
         Save(folder, "5-fix-apple-devices",
-            Screen.Decide(asking, "482915", Advice.NoAppleDevices, true, false, notInstalled, notInstalled, null, null, null, invite));
+            Screen.Decide(waiting, "482915", Advice.NoAppleDevices, true, false, notInstalled, notInstalled, null, null, null, invite));
         // A null code and a null invite give the locked screen, which has no pairing code to show.
         Save(folder, "6-locked",
-            Screen.Decide(asking, null, Advice.None, true, false, notInstalled, notInstalled, null, null, null, null));
+            Screen.Decide(waiting, null, Advice.None, true, false, notInstalled, notInstalled, null, null, null, null));
         Save(folder, "7-connected",
             Screen.Decide(cableAway, null, Advice.None, true, true, notInstalled, notInstalled, null, null, null, null), picture: TestPicture());
         Save(folder, "8-connected-no-picture-update",
@@ -69,8 +70,8 @@ internal static class Snapshots
         Save(folder, "10-settings", Screen.Decide(cableAway, null, Advice.None, true, true, notInstalled, notInstalled, null, null, null, null), settings: settings);
         Save(folder, "11-connected-cable",
             Screen.Decide(cablePlugged, null, Advice.None, true, true, DeviceState.InUse, DeviceState.Idle, null, null, null, null), picture: TestPicture());
-        Save(folder, "12-asking-owner",
-            Screen.Decide(carryingPhone, "482915", Advice.None, true, false, notInstalled, notInstalled, null, null, null, invite));
+        Save(folder, "12-waiting-owner",
+            Screen.Decide(askingOwner, "482915", Advice.None, true, false, notInstalled, notInstalled, null, null, null, invite));
         // Six addresses (IPv4, unique-local IPv6, and link-local with a zone) check how the invite
         // screen lays out a long address list.
         Func<string, string> manyAddresses = code =>
@@ -87,7 +88,7 @@ internal static class Snapshots
         Save(folder, "21-studio-row-needs-plan",
             Screen.Decide(cableAway, null, Advice.None, true, true, DeviceState.InUse, DeviceState.Idle, null,
                 OneSeat(2), links, null), picture: TestPicture());
-        var two = new LanmeRia.Core.PairedPhone[] { phone, new("ipad", "iPad", new string('c', 64)) };
+        var two = new PairedPhone[] { phone, new("ipad", "iPad", new string('c', 64)) };
         Save(folder, "22-settings-two-phones", Screen.Decide(cableAway, null, Advice.None, true, true, notInstalled, notInstalled, null, null, null, null),
             settings: settings with
             {
@@ -95,9 +96,9 @@ internal static class Snapshots
                 Devices = [.. two.Select(p => ForgetPlan.ForDevice(p.PhoneId, two))],
             });
         Save(folder, "14-waiting-six-addresses",
-            Screen.Decide(asking, "482915", Advice.None, true, false, notInstalled, notInstalled, null, null, null, manyAddresses));
+            Screen.Decide(waiting, "482915", Advice.None, true, false, notInstalled, notInstalled, null, null, null, manyAddresses));
         Save(folder, "17-fix-six-addresses",
-            Screen.Decide(asking, "482915", Advice.NoAppleDevices, true, false, notInstalled, notInstalled, null, null, null, manyAddresses));
+            Screen.Decide(waiting, "482915", Advice.NoAppleDevices, true, false, notInstalled, notInstalled, null, null, null, manyAddresses));
 
         IReadOnlyList<DeviceLink> devices = [
             new("face", LinkRoute.Cable, "iPhone 12 Pro"),
@@ -113,15 +114,15 @@ internal static class Snapshots
             ["board"] = Gradient(0xbba8f7, 0x8f7fd6, 640, 360),
             ["desk"] = TestPicture(),
         };
-        var noMics = LanmeRia.Core.MicView.Empty;
-        void SaveStudio(string name, LanmeRia.Core.StudioView view, string[] sending, LanmeRia.Core.MicView mics, string? shownCode) =>
+        var noMics = MicView.Empty;
+        void SaveStudio(string name, StudioView view, string[] sending, MicView mics, string? shownCode) =>
             Snapshots.SaveStudio(folder, name, view, devices, sending, mics, pictures, shownCode, invite);
 
         SaveStudio("studio-1-no-plan", OneSeat(1), ["face"], noMics, null);
         SaveStudio("studio-2-side-by-side", View(4, ["face", "board"], LayoutKind.SideBySide), ["face", "board"],
-            new LanmeRia.Core.MicView(true, [
-                new LanmeRia.Core.MicDeviceView("face", -18, true, 40, true),
-                new LanmeRia.Core.MicDeviceView("board", -30, true, 120, false),
+            new MicView(true, [
+                new MicDeviceView("face", -18, true, 40, true),
+                new MicDeviceView("board", -30, true, 120, false),
             ]), shownCode: "482915");
         SaveStudio("studio-3-pip-3", View(4, ["face", "board", "desk"], LayoutKind.PictureInPicture, main: "board", corner: Corner.TopRight),
             ["face", "board", "desk"], noMics, "482915");
@@ -145,8 +146,8 @@ internal static class Snapshots
         return 0;
     }
 
-    private static void SaveStudio(string folder, string name, LanmeRia.Core.StudioView view, IReadOnlyList<DeviceLink> links,
-        string[] sending, LanmeRia.Core.MicView mics, IReadOnlyDictionary<string, BitmapSource> pictures, string? code,
+    private static void SaveStudio(string folder, string name, StudioView view, IReadOnlyList<DeviceLink> links,
+        string[] sending, MicView mics, IReadOnlyDictionary<string, BitmapSource> pictures, string? code,
         Func<string, string> invite)
     {
         // Only devices that are currently sending keep their picture. A device listed in the view

@@ -7,7 +7,7 @@ namespace LanmeRia.Host;
 public static class StudioCompositor
 {
     /// <summary>The canvas background as one opaque pixel, in little-endian B,G,R,A order.</summary>
-    private static readonly uint Ink = 0xFF000000u
+    private static readonly uint Backdrop = 0xFF000000u
         | ((uint)StudioGeometry.Background.R << 16)
         | ((uint)StudioGeometry.Background.G << 8)
         | StudioGeometry.Background.B;
@@ -17,8 +17,8 @@ public static class StudioCompositor
         IReadOnlyList<StudioTile> tiles,
         IReadOnlyDictionary<string, DecodedTile> fresh,
         Span<byte> canvasBgra,
-        int canvasWidth = 1920,
-        int canvasHeight = 1080)
+        int canvasWidth = StudioGeometry.CanvasWidth,
+        int canvasHeight = StudioGeometry.CanvasHeight)
     {
         // The buffer must be exactly width*height*4 bytes. For example, 1920x1080 needs 8294400.
         // The product is done in long so large sizes can't overflow int.
@@ -31,10 +31,10 @@ public static class StudioCompositor
             throw new ArgumentException(
                 $"a {canvasWidth}x{canvasHeight} canvas is {expected} bytes", nameof(canvasBgra));
 
-        // Each uint is one BGRA pixel. Ink is built as 0xAARRGGBB, which lies in memory as B,G,R,A
+        // Each uint is one BGRA pixel. Backdrop is built as 0xAARRGGBB, which lies in memory as B,G,R,A
         // on little-endian.
         var canvas = MemoryMarshal.Cast<byte, uint>(canvasBgra);
-        canvas.Fill(Ink);
+        canvas.Fill(Backdrop);
 
         foreach (var tile in tiles)
         {

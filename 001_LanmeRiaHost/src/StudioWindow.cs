@@ -34,7 +34,7 @@ public sealed partial class StudioWindow : Window
 
     const double RowInset = 16; // the row's inset, on each side
 
-    const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, DWMWA_CAPTION_COLOR = 35, DWMWA_TEXT_COLOR = 36;
+    internal const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, DWMWA_CAPTION_COLOR = 35, DWMWA_TEXT_COLOR = 36;
 
     readonly HostRuntime runtime;
     readonly WriteableBitmap program = new(ProgramWidth, ProgramHeight, 96, 96, PixelFormats.Bgra32, null);
@@ -919,7 +919,7 @@ public sealed partial class StudioWindow : Window
             picture.Source = live ? newest : null;
             placeholder.Visibility = live ? Visibility.Collapsed : Visibility.Visible;
             placeholderGlyph.Text = state.CameraOn ? "\uE8EA" : "\uE714";
-            placeholderWords.Text = state.CameraOn ? "Not sending" : "Camera off";
+            placeholderWords.Text = state.CameraOn ? StudioWords.NotSending : StudioWords.CameraOff;
             // Disabling the button also blocks keyboard and automation taps, and
             // ToolTipService.SetShowOnDisabled keeps the "Camera is off" tip visible.
             pictureButton.IsEnabled = state.CameraOn; // a turned-off camera is not something a tap can reach: the control is not there any more, and the words say so
@@ -1036,12 +1036,12 @@ public sealed partial class StudioWindow : Window
             {
                 Style = owner.Find<Style>("QrImage"),
             };
-            AutomationProperties.SetName(qrImage, "Pairing QR code");
+            AutomationProperties.SetName(qrImage, Words.PairingQr);
             qrCard = new Border { Style = owner.Find<Style>("QrCard"), Margin = new Thickness(0, 0, Inset, 0), Visibility = Visibility.Collapsed, Child = qrImage };
             DockPanel.SetDock(qrCard, Dock.Left);
 
             var plus = new TextBlock { Style = text, FontSize = 22, Foreground = lime, VerticalAlignment = VerticalAlignment.Center, Text = "+" };
-            var label = new TextBlock { Style = text, FontSize = 13, Foreground = lime, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Text = "Add device" };
+            var label = new TextBlock { Style = text, FontSize = 13, Foreground = lime, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Text = StudioWords.AddDevice };
             digits = new TextBlock { Style = text, FontSize = 20, Foreground = owner.Find<System.Windows.Media.Brush>("Paper"), Margin = new Thickness(0, 8, 0, 0) };
             Typography.SetNumeralAlignment(digits, FontNumeralAlignment.Tabular);
             line = new TextBlock { Style = text, FontSize = RowInset * 0.75, FontWeight = FontWeights.Medium, Foreground = owner.Find<System.Windows.Media.Brush>("Muted"), Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
