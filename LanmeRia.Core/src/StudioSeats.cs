@@ -188,7 +188,7 @@ public sealed class StudioGuests
     private readonly StudioSeats seats;
     private readonly Action updateSeats;
     private readonly Func<DateTimeOffset> clock;
-    private const string Word = ",\"seat\":\"guest\"";
+    private const string GuestMark = ",\"seat\":\"guest\"";
 
     public StudioGuests(StudioSeats seats, Action updateSeats, Func<DateTimeOffset> clock)
     {
@@ -204,8 +204,8 @@ public sealed class StudioGuests
         if (!SeatedAsGuest(phoneId)) return "";
         // The mark is sent even when no pass or no reply fields are available.
         if (seats.GuestPass(clock()) is { } pass && GuestPass.ReplyFields(pass.Seats, pass.Jws) is { } fields)
-            return Word + fields;
-        return Word;
+            return GuestMark + fields;
+        return GuestMark;
     }
 
     /// <summary>Whether the phone is a guest, refiguring the seats once if the session has more than one seat and it is not yet seated.</summary>
