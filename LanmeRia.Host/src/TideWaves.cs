@@ -43,7 +43,7 @@ public sealed class TideWaves : FrameworkElement
         // The bands sit at the bottom of the element.  Pushed rather than
         // transformed per point.
         context.PushTransform(new TranslateTransform(0, ActualHeight - height));
-        foreach (Layer layer in Strip ? StripLayers : Pool)
+        foreach (Layer layer in Strip ? StripLayers : TallLayers)
         {
             PathGeometry crest = Crest(layer.Edge, width, Period);
             // The ribbon is the same crest, closed along the bottom edge.
@@ -127,7 +127,7 @@ public sealed class TideWaves : FrameworkElement
     private static readonly (uint, double, double)[] LilacStops = [(0xBBA8F7, 0.62, 0.00), (0xBBA8F7, 0.36, 1.00)];
 
     // The tall set's bands, top to bottom.
-    private static readonly Layer[] Pool =
+    private static readonly Layer[] TallLayers =
     [
         new(
             [28.8, 27.8, 26.9, 27.9, 29.8, 29.9, 26.3, 20.0, 14.5, 13.2, 16.7, 22.7, 27.4],
