@@ -25,7 +25,7 @@ public abstract record MuxMessage
 
     /// <summary>A full device list.</summary>
     public sealed record DeviceList(
-        System.Collections.Generic.IReadOnlyList<MuxDevice> Devices) : MuxMessage;
+        IReadOnlyList<MuxDevice> Devices) : MuxMessage;
 
     /// <summary>
     /// A message we do not act on, kept by its type so it can be reported rather than

@@ -1,6 +1,9 @@
 namespace LanmeRia.Wire;
 
 using System.Collections.Frozen;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 
 /// <summary>
 /// The six-digit code of the first pairing.
@@ -20,7 +23,7 @@ public static class PairingCode
     // Characters whose digit value Swift knows but .NET's numeric tables do not:
     // CJK numerals and their variants, and a few digits those tables lack.
     private static readonly FrozenDictionary<int, int>
-        SwiftOnlyDigits = new System.Collections.Generic.Dictionary<int, int>
+        SwiftOnlyDigits = new Dictionary<int, int>
         {
             [0x3405] = 5, [0x3483] = 2, [0x382a] = 5, [0x3b4d] = 7, [0x4e00] = 1, [0x4e03] = 7,
             [0x4e09] = 3, [0x4e24] = 2, [0x4e5d] = 9, [0x4e8c] = 2, [0x4e94] = 5, [0x4e96] = 4,
@@ -40,15 +43,15 @@ public static class PairingCode
     /// <summary>The code typed elsewhere, folded to its six ASCII digits, or <c>null</c> for one that is not one.</summary>
     public static string? Normalize(string typed)
     {
-        var digits = new System.Text.StringBuilder(Digits);
-        var elements = System.Globalization.StringInfo.GetTextElementEnumerator(typed);
+        var digits = new StringBuilder(Digits);
+        var elements = StringInfo.GetTextElementEnumerator(typed);
         while (elements.MoveNext())
         {
             var element = elements.GetTextElement();
-            System.Text.Rune.DecodeFromUtf16(element, out var scalar, out var consumed);
+            Rune.DecodeFromUtf16(element, out var scalar, out var consumed);
             // The whitespace and hyphen check comes before the length check, so a space is skipped
             // even when it is a multi-unit element.
-            if (System.Text.Rune.IsWhiteSpace(scalar) || element == "-")
+            if (Rune.IsWhiteSpace(scalar) || element == "-")
             {
                 continue; // a hyphen or space the user inserted is not part of the code.
             }
@@ -63,10 +66,10 @@ public static class PairingCode
             // below.
             double value = SwiftOnlyDigits.TryGetValue(scalar.Value, out var swiftValue)
                 ? swiftValue
-                : System.Text.Rune.GetNumericValue(scalar);
+                : Rune.GetNumericValue(scalar);
             // This test also rejects values such as one half or ten; only whole values 0 through 9
             // pass.
-            if (value is < 0 or > 9 || value != System.Math.Floor(value))
+            if (value is < 0 or > 9 || value != Math.Floor(value))
             {
                 return null; // a fraction or a number above nine is not a digit.
             }
@@ -79,7 +82,7 @@ public static class PairingCode
     /// <summary>The code in the groups the user reads it back in, or unchanged if it is not one.</summary>
     public static string Display(string code)
     {
-        var info = new System.Globalization.StringInfo(code);
+        var info = new StringInfo(code);
         // Counting text elements rather than chars leaves a string with surrogate pairs unsplit.
         if (info.LengthInTextElements != Digits)
         {
@@ -91,5 +94,5 @@ public static class PairingCode
 
     /// <summary>A fresh code, six digits with leading zeros.</summary>
     public static string Random() =>
-        System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6", System.Globalization.CultureInfo.InvariantCulture);
+        RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6", CultureInfo.InvariantCulture);
 }
