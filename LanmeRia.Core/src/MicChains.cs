@@ -27,7 +27,7 @@ public sealed class MicChains {
     private int offset;
 
     /// <summary>Everything the pulls take and the setters change, and nothing here waits on anything.</summary>
-    private readonly System.Threading.Lock gate = new();
+    private readonly Lock gate = new();
     private readonly List<Chain> chains = [];
     private readonly Dictionary<string, Chain> byDevice = new(StringComparer.Ordinal);
     private readonly MicAutomix automix = new();
