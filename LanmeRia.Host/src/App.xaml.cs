@@ -140,11 +140,11 @@ internal sealed class SingleInstance : System.IDisposable
     private const string MutexName = @"Local\LanmeRia.Host";
     private const string ShowName = @"Local\LanmeRia.Host.Show";
 
-    private readonly System.Threading.Mutex mutex;
-    private readonly System.Threading.EventWaitHandle show;
-    private System.Threading.RegisteredWaitHandle waiting;
+    private readonly Mutex mutex;
+    private readonly EventWaitHandle show;
+    private RegisteredWaitHandle waiting;
 
-    private SingleInstance(System.Threading.Mutex mutex, System.Threading.EventWaitHandle show)
+    private SingleInstance(Mutex mutex, EventWaitHandle show)
     {
         this.mutex = mutex;
         this.show = show;
@@ -154,7 +154,7 @@ internal sealed class SingleInstance : System.IDisposable
     public static SingleInstance TryTake()
     {
         // Owned from creation. first is false when another copy already holds the name.
-        var mutex = new System.Threading.Mutex(true, MutexName, out bool first);
+        var mutex = new Mutex(true, MutexName, out bool first);
         if (!first)
         {
             mutex.Dispose();
@@ -162,14 +162,14 @@ internal sealed class SingleInstance : System.IDisposable
             {
                 // If the running copy has not made the show event yet, the request to show is
                 // dropped and this copy still exits.
-                using var existing = System.Threading.EventWaitHandle.OpenExisting(ShowName);
+                using var existing = EventWaitHandle.OpenExisting(ShowName);
                 existing.Set();
             }
-            catch (System.Threading.WaitHandleCannotBeOpenedException) { }
+            catch (WaitHandleCannotBeOpenedException) { }
             return null;
         }
         // AutoReset, so each Set wakes the wait exactly once.
-        return new SingleInstance(mutex, new System.Threading.EventWaitHandle(
+        return new SingleInstance(mutex, new EventWaitHandle(
             false, System.Threading.EventResetMode.AutoReset, ShowName));
     }
 
@@ -208,7 +208,7 @@ internal sealed class StudioPopUpWatch : System.IDisposable
     private readonly System.Func<bool> windowOpen;
     private readonly System.Action popUp;
     private readonly System.Windows.Threading.DispatcherTimer timer;
-    private readonly LanmeRia.Core.StudioPopUp rule = new();
+    private readonly StudioPopUp rule = new();
     private int queued; // 0 or 1, read with Interlocked
     private bool disposed;
 

@@ -17,7 +17,7 @@ public sealed class MicDevice : IDeviceUse, IDisposable
     private string? lastError;
 
     /// <summary>Guards the change flag.</summary>
-    private readonly System.Threading.Lock gate = new();
+    private readonly Lock gate = new();
     private bool changed = true;
     /// <summary>
     /// Half of MinValue makes the first missing-device check due without now minus foundAt

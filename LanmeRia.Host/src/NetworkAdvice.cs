@@ -50,7 +50,7 @@ public static class NetworkAdvice
     /// </summary>
     static bool IsProbeFailure(Exception e) =>
         e is System.Runtime.InteropServices.COMException or InvalidOperationException
-            or UnauthorizedAccessException or System.IO.IOException
+            or UnauthorizedAccessException or IOException
             or System.Net.NetworkInformation.NetworkInformationException
             or System.Security.SecurityException or InvalidCastException;
 }

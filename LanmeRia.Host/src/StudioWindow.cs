@@ -196,13 +196,13 @@ public sealed partial class StudioWindow : Window
         NoProgram.Visibility = shown is null ? Visibility.Visible : Visibility.Collapsed;
 
         MakeLayoutRow();
-        var lime = Find<System.Windows.Media.Brush>("Lime");
+        var lime = Find<Brush>("Lime");
         PlanWords.Text = panel.PlanLine;
         StatusWords.Text = panel.StatusPill;
-        StatusPill.Background = panel.StudioOn ? lime : Find<System.Windows.Media.Brush>("Card");
+        StatusPill.Background = panel.StudioOn ? lime : Find<Brush>("Card");
         StatusDot.Visibility = panel.StudioOn ? Visibility.Visible : Visibility.Collapsed;
         StatusWords.FontWeight = panel.StudioOn ? FontWeights.SemiBold : FontWeights.Medium;
-        StatusWords.Foreground = Find<System.Windows.Media.Brush>(panel.StudioOn ? "OnLime" : "Muted");
+        StatusWords.Foreground = Find<Brush>(panel.StudioOn ? "OnLime" : "Muted");
         Hint.Text = panel.Hint;
 
         foreach (var (kind, picture, ring) in layoutButtons)
@@ -219,7 +219,7 @@ public sealed partial class StudioWindow : Window
         foreach (var (corner, dot, ring) in cornerButtons)
         {
             var current = panel.Corner == corner;
-            dot.Background = current ? lime : Find<System.Windows.Media.Brush>("Muted");
+            dot.Background = current ? lime : Find<Brush>("Muted");
             ring.BorderBrush = current ? lime : Brushes.Transparent;
         }
     }
@@ -659,7 +659,7 @@ public sealed partial class StudioWindow : Window
                 {
                     Width = 36,
                     Height = 22,
-                    Children = { new Border { CornerRadius = new CornerRadius(4), Background = Find<System.Windows.Media.Brush>("Raised") }, dot, ring },
+                    Children = { new Border { CornerRadius = new CornerRadius(4), Background = Find<Brush>("Raised") }, dot, ring },
                 },
             };
             AutomationProperties.SetName(button, StudioWords.CornerLabel(corner));
@@ -720,7 +720,7 @@ public sealed partial class StudioWindow : Window
     /// <summary>A colour resource as a frozen brush.</summary>
     SolidColorBrush Frozen(string colour)
     {
-        var brush = new SolidColorBrush((System.Windows.Media.Color)Root.FindResource(colour));
+        var brush = new SolidColorBrush((Color)Root.FindResource(colour));
         brush.Freeze();
         return brush;
     }
@@ -767,7 +767,7 @@ public sealed partial class StudioWindow : Window
         {
             this.owner = owner;
             this.device = device;
-            var muted = owner.Find<System.Windows.Media.Brush>("Muted");
+            var muted = owner.Find<Brush>("Muted");
             var text = owner.Find<Style>("Text");
 
             picture = new Image { Stretch = Stretch.UniformToFill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -779,7 +779,7 @@ public sealed partial class StudioWindow : Window
             {
                 Width = 180,
                 Height = 101,
-                Background = owner.Find<System.Windows.Media.Brush>("Well"),
+                Background = owner.Find<Brush>("Well"),
                 Clip = new RectangleGeometry(new Rect(0, 0, 180, 101), 10, 10),
                 Children = { picture, placeholder },
             };
@@ -792,14 +792,14 @@ public sealed partial class StudioWindow : Window
             {
                 Style = text,
                 FontSize = 13,
-                Foreground = owner.Find<System.Windows.Media.Brush>("Paper"),
+                Foreground = owner.Find<Brush>("Paper"),
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             route = new TextBlock { Style = text, FontSize = 13, Foreground = muted, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(route, 1);
             var nameRow = new Grid { HorizontalAlignment = HorizontalAlignment.Left, ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } }, Children = { name, route } };
-            key = new TextBlock { Style = text, FontSize = 12, Foreground = owner.Find<System.Windows.Media.Brush>("Paper"), VerticalAlignment = VerticalAlignment.Center };
+            key = new TextBlock { Style = text, FontSize = 12, Foreground = owner.Find<Brush>("Paper"), VerticalAlignment = VerticalAlignment.Center };
             Typography.SetNumeralAlignment(key, FontNumeralAlignment.Tabular);
             keyBadge = new Border { Style = owner.Find<Style>("KeyBadge"), Margin = new Thickness(4, 0, 0, 0), Child = key };
             DockPanel.SetDock(keyBadge, Dock.Right);
@@ -837,7 +837,7 @@ public sealed partial class StudioWindow : Window
             // The level is a bar: its lit column takes the level's share of the track, the rest takes what is left.
             levelOn = new ColumnDefinition { Width = new GridLength(0, GridUnitType.Star) };
             levelRest = new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) };
-            var levelBack = new Border { CornerRadius = new CornerRadius(3), Background = owner.Find<System.Windows.Media.Brush>("Raised") };
+            var levelBack = new Border { CornerRadius = new CornerRadius(3), Background = owner.Find<Brush>("Raised") };
             Grid.SetColumnSpan(levelBack, 2);
             var levelTrack = new Grid
             {
@@ -849,7 +849,7 @@ public sealed partial class StudioWindow : Window
                 Children =
                 {
                     levelBack,
-                    new Border { CornerRadius = new CornerRadius(3), Background = owner.Find<System.Windows.Media.Brush>("Lilac") },
+                    new Border { CornerRadius = new CornerRadius(3), Background = owner.Find<Brush>("Lilac") },
                 },
             };
             var micLine = new DockPanel
@@ -932,11 +932,11 @@ public sealed partial class StudioWindow : Window
             key.Text = state.Key.ToString(CultureInfo.InvariantCulture);
             AutomationProperties.SetName(keyBadge, $"Key {state.Key}");
 
-            var lime = owner.Find<System.Windows.Media.Brush>("Lime");
-            var lilac = owner.Find<System.Windows.Media.Brush>("Lilac");
-            var card = owner.Find<System.Windows.Media.Brush>("Raised");
-            var onLime = owner.Find<System.Windows.Media.Brush>("OnLime");
-            var plain = owner.Find<System.Windows.Media.Brush>("Muted");
+            var lime = owner.Find<Brush>("Lime");
+            var lilac = owner.Find<Brush>("Lilac");
+            var card = owner.Find<Brush>("Raised");
+            var onLime = owner.Find<Brush>("OnLime");
+            var plain = owner.Find<Brush>("Muted");
             current = state;
 
             cameraDisc.Background = state.CameraOn ? lime : card;
@@ -998,7 +998,7 @@ public sealed partial class StudioWindow : Window
         }
 
         /// <summary>The slash drawn over a switched-off glyph.</summary>
-        static Line Slash(System.Windows.Media.Brush brush) => new()
+        static Line Slash(Brush brush) => new()
         {
             X1 = RowInset * 0.625,
             Y1 = RowInset * 0.625,
@@ -1029,7 +1029,7 @@ public sealed partial class StudioWindow : Window
         public AddTileView(StudioWindow owner)
         {
             this.owner = owner;
-            var lime = owner.Find<System.Windows.Media.Brush>("Lime");
+            var lime = owner.Find<Brush>("Lime");
             var text = owner.Find<Style>("Text");
 
             qrImage = new Image
@@ -1042,19 +1042,19 @@ public sealed partial class StudioWindow : Window
 
             var plus = new TextBlock { Style = text, FontSize = 22, Foreground = lime, VerticalAlignment = VerticalAlignment.Center, Text = "+" };
             var label = new TextBlock { Style = text, FontSize = 13, Foreground = lime, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Text = StudioWords.AddDevice };
-            digits = new TextBlock { Style = text, FontSize = 20, Foreground = owner.Find<System.Windows.Media.Brush>("Paper"), Margin = new Thickness(0, 8, 0, 0) };
+            digits = new TextBlock { Style = text, FontSize = 20, Foreground = owner.Find<Brush>("Paper"), Margin = new Thickness(0, 8, 0, 0) };
             Typography.SetNumeralAlignment(digits, FontNumeralAlignment.Tabular);
-            line = new TextBlock { Style = text, FontSize = RowInset * 0.75, FontWeight = FontWeights.Medium, Foreground = owner.Find<System.Windows.Media.Brush>("Muted"), Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
+            line = new TextBlock { Style = text, FontSize = RowInset * 0.75, FontWeight = FontWeights.Medium, Foreground = owner.Find<Brush>("Muted"), Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
             var words = new StackPanel { Width = WordsWidth, VerticalAlignment = VerticalAlignment.Center, Children = { new StackPanel { Orientation = Orientation.Horizontal, Children = { plus, label } }, digits, line } };
 
-            var outline = new Rectangle { Stroke = owner.Find<System.Windows.Media.Brush>("Raised"), StrokeThickness = 2, StrokeDashArray = [3, 2], RadiusX = 15, RadiusY = 15, IsHitTestVisible = false };
+            var outline = new Rectangle { Stroke = owner.Find<Brush>("Raised"), StrokeThickness = 2, StrokeDashArray = [3, 2], RadiusX = 15, RadiusY = 15, IsHitTestVisible = false };
             var panel = new CombinedTile
             {
                 MinHeight = LeastHeight,
                 VerticalAlignment = VerticalAlignment.Top,
                 Children =
                 {
-                    new Border { CornerRadius = new CornerRadius(RowInset), Background = owner.Find<System.Windows.Media.Brush>("Card") },
+                    new Border { CornerRadius = new CornerRadius(RowInset), Background = owner.Find<Brush>("Card") },
                     outline,
                     new DockPanel { Margin = new Thickness(Inset), Children = { qrCard, words } },
                 },
